@@ -1,0 +1,100 @@
+namespace NortaVio.Galnevo.MicrosoftIdentityModel
+{
+    using System.ServiceModel.Security.Tokens;
+    using System.Security;
+
+    using System.IdentityModel.ProtocolHelpers;
+    using System.Security.Cryptography.X509Certificates;
+    using System.IdentityModel.Tokens;
+
+    using Microsoft.IdentityModel.SecurityTokenService;
+    using Microsoft.IdentityModel.Tokens;
+    using Microsoft.IdentityModel.Protocols.WSTrust;
+
+    using NortaVio.Galnevo.NetDetours;
+    using System.Reflection;
+
+    /// <summary>
+    /// Redirects the X509EncryptingCredentials(X509Certificate2) constructor, so that
+    /// certificate-based encryption credentials go through this class.
+    /// </summary>
+    internal class CPX509EncryptingCredentials : EncryptingCredentials
+    {
+        /// Решающее - Оригинальный тип
+        internal static System.Type OriginalType
+        {
+            [SecurityCritical]
+            get { return typeof(Microsoft.IdentityModel.SecurityTokenService.X509EncryptingCredentials); }
+        }
+
+        /// <summary>
+        /// Настройка детуров
+        /// </summary>
+        [SecurityCritical]
+        internal static void InitDetours()
+        {
+            DetourTraceHelper.InfoInitDetourAssemblyStart();
+            DetourHelper dethlp = new DetourHelper(OriginalType, typeof(CPX509EncryptingCredentials));
+            dethlp.MakeOneDetourConstructor();
+            DetourTraceHelper.InfoInitDetourAssemblySuccess();
+        }
+
+        /// <summary>
+        /// Геттер для конструктора какзенного
+        /// </summary>
+        [SecurityCritical]
+        internal static System.IntPtr GetDetouredProcAddress()
+        {
+            // A return of -2 tells the caller that no detour was installed.
+            if (MasterMicrosoftIdentityModel.isDetourNeeded)
+                return DetourHelper.GetProcAddress(SrcConstructor);
+            else
+                return new System.IntPtr(-2);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [SecurityCritical]
+        internal void ctorOld(X509SecurityToken token)
+        {
+            // Returns normally only when called through the detour; a direct call throws
+            // OldCalledException.
+            if (DetourHelper.NormalOldCalled())
+                return;
+            var inner = new OldCalledException("cpX509EncryptingCredentials..ctor");
+            DetourTraceHelper.CriticalOldCalled(inner);
+            throw inner;
+        }
+
+        private static object InternalSyncObject
+        {
+            get
+            {
+                if (_internalSyncObject == null)
+                {
+                    object o = new object();
+                    System.Threading.Interlocked.CompareExchange(ref _internalSyncObject, o, null);
+                }
+                return _internalSyncObject;
+            }
+        }
+        private static object _internalSyncObject;
+        private static System.Reflection.ConstructorInfo _srcConstructor;
+        private static System.Reflection.ConstructorInfo SrcConstructor
+        {
+            [SecurityCritical]
+            get
+            {
+                if (_srcConstructor != null) return _srcConstructor;
+                lock (InternalSyncObject)
+                {
+                    // Only the public constructor that takes a single X509Certificate2 is matched.
+                    _srcConstructor = OriginalType.GetConstructor(new System.Type[] { typeof(X509Certificate2) });
+                    if (_srcConstructor == null)
+                        throw new System.InvalidOperationException("Cannot find specific constructor (srcConstructor)");
+                    System.Threading.Thread.MemoryBarrier();
+                }
+                return _srcConstructor;
+            }
+        }
+    }
+}
