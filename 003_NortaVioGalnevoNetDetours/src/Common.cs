@@ -167,6 +167,18 @@ namespace NortaVio.Galnevo.NetDetours
         /// Не найдено поле указанного типа. 
         /// </summary>
         Field,
+        /// <summary>
+        /// Не найдено свойство указанного типа.
+        /// </summary>
+        Property,
+        /// <summary>
+        /// Прежнее имя Field.
+        /// </summary>
+        FieldInfo = Field,
+        /// <summary>
+        /// Прежнее имя Type.
+        /// </summary>
+        NotFoundType = Type,
     }
 
     #endregion Enumerations
