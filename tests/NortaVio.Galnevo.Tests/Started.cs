@@ -10,8 +10,6 @@ namespace NortaVio.Galnevo.Tests
     /// </summary>
     internal static class Started
     {
-        private static readonly ConcurrentQueue<string> lines_ = new ConcurrentQueue<string>();
-
         static Started()
         {
             Trace.Listeners.Add(new Collector());
@@ -22,13 +20,18 @@ namespace NortaVio.Galnevo.Tests
 
         internal static string[] Traces(string code)
         {
-            return lines_.Where(l => l.Contains(" " + code + ":") || l.EndsWith(" " + code)).ToArray();
+            return Collector.Lines.Where(l => l.Contains(" " + code + ":") || l.EndsWith(" " + code)).ToArray();
         }
 
+        /// <summary>
+        /// Keeps its lines itself: a trace from another thread must not wait for Started's type initializer.
+        /// </summary>
         private sealed class Collector : TraceListener
         {
-            public override void Write(string message) { lines_.Enqueue(message); }
-            public override void WriteLine(string message) { lines_.Enqueue(message); }
+            internal static readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
+
+            public override void Write(string message) { Lines.Enqueue(message); }
+            public override void WriteLine(string message) { Lines.Enqueue(message); }
         }
     }
 }
