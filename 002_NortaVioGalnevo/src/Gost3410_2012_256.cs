@@ -95,7 +95,7 @@ namespace NortaVio.Galnevo {
         /// </summary>
         /// <param name="xmlString">Строка Xml</param>
         [System.Security.SecurityCritical]
-        private static Gost3410Parameters ParamsFromXmlString(String xmlString) {
+        internal static Gost3410Parameters ParamsFromXmlString(String xmlString) {
             // Rejects null before parsing, so callers get ArgumentNullException rather than a
             // parser error.
             if (xmlString == null) {
@@ -192,7 +192,7 @@ namespace NortaVio.Galnevo {
         }
 
         // Метод формирует Xml-строку с параметрами ключа Gost3410_2012_256
-        private static String ParamsToXmlString(Gost3410Parameters parameters) {
+        internal static String ParamsToXmlString(Gost3410Parameters parameters) {
 
             StringBuilder strb = new StringBuilder();
             

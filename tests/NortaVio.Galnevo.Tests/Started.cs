@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Diagnostics;
 using System.Linq;
 using NortaVio.Galnevo.NetDetours;
@@ -12,6 +14,8 @@ namespace NortaVio.Galnevo.Tests
     {
         static Started()
         {
+            // The provider stand-in keeps its key containers under this folder.
+            Environment.SetEnvironmentVariable("NORTAVIO_KEYSTORE", Path.Combine(Path.GetTempPath(), "nortavio-tests-" + Guid.NewGuid().ToString("N")));
             Trace.Listeners.Add(new Collector());
             ManagedDetour.Start();
         }

@@ -1,6 +1,6 @@
 /*
- * Lists the CPPublicKey and CPX509Certificate2 types, building a new array on each call to
- * GetDetouredTypes.
+ * Registers the GOST algorithms with CryptoConfig, then lists the CPPublicKey and CPX509Certificate2
+ * types, building a new array on each call to GetDetouredTypes.
  */
 using System;
 
@@ -10,6 +10,7 @@ namespace NortaVio.Galnevo.NetDetours
     {
         internal static Type[] GetDetouredTypes()
         {
+            GostCryptoConfig.Register();
             return new Type[] { typeof(CPPublicKey), typeof(CPX509Certificate2) };
         }
     }

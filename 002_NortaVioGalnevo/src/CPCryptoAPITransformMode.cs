@@ -1,0 +1,11 @@
+namespace NortaVio.Galnevo
+{
+    /// <summary>
+    /// Направление преобразования CPCryptoAPITransform.
+    /// </summary>
+    internal enum CPCryptoAPITransformMode
+    {
+        Encrypt,
+        Decrypt,
+    }
+}

@@ -1,0 +1,41 @@
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+
+namespace NortaVio.Galnevo
+{
+    /// <summary>
+    /// Хэш ГОСТ Р 34.11-2012 (512 бит) провайдера (тип 75).
+    /// </summary>
+    [ComVisible(true)]
+    public class Gost3411_2012_512CryptoServiceProvider : Gost3411_2012_512
+    {
+        private readonly GostHashCore core_;
+
+        public Gost3411_2012_512CryptoServiceProvider()
+        {
+            core_ = new GostHashCore(UnsafeNativeMethods.CALG_GR3411_2012_512, null);
+        }
+
+        public override void Initialize()
+        {
+            core_.Reset();
+        }
+
+        protected override void HashCore(byte[] array, int ibStart, int cbSize)
+        {
+            core_.HashData(array, ibStart, cbSize);
+        }
+
+        protected override byte[] HashFinal()
+        {
+            return core_.End();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                core_.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+}
