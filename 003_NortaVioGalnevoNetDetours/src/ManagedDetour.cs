@@ -8,7 +8,7 @@ namespace NortaVio.Galnevo.NetDetours
 {
     /// <summary>
     /// Старт управляемых detour-ов: загружает сборки продукта, лежащие рядом с этой
-    /// (NortaVio.*.dll), находит в них классы Master* (статический GetDetouredTypes()),
+    /// (NortaVio.*.dll и .exe), находит в них классы Master* (статический GetDetouredTypes()),
     /// учитывает их isDetourNeeded и вызывает InitDetours() каждого перечисленного типа.
     /// Тип, хост которого отсутствует, трассируется, остальные устанавливаются.
     /// </summary>
@@ -29,7 +29,7 @@ namespace NortaVio.Galnevo.NetDetours
             // CodeBase, а не Location: при теневом копировании (ASP.NET, тестовые хосты) сборки лежат рядом с оригиналом.
             string folder = Path.GetDirectoryName(new Uri(typeof(ManagedDetour).Assembly.CodeBase).LocalPath);
             // NortaVio.Galnevo идёт раньше сборок, чьи имена его продолжают.
-            foreach (string file in Directory.GetFiles(folder, "NortaVio.*.dll")
+            foreach (string file in Directory.GetFiles(folder, "NortaVio.*.dll").Concat(Directory.GetFiles(folder, "NortaVio.*.exe"))
                 .OrderBy(f => Path.GetFileNameWithoutExtension(f), StringComparer.Ordinal))
             {
                 Assembly assembly;
