@@ -24,6 +24,8 @@ namespace NortaVio.Galnevo
             LegalKeySizesValue = new[] { new KeySizes(KeySizeValue, KeySizeValue, 0) };
         }
 
+        public CspKeyContainerInfo CspKeyContainerInfo { get { return impl_.ContainerInfo; } }
+
         internal SafeProvHandleCP InternalProvHandle { get { return impl_.ProvHandle; } }
 
         internal SafeKeyHandleCP InternalKeyHandle { get { return impl_.KeyHandle; } }

@@ -51,6 +51,11 @@ namespace NortaVio.Galnevo
             get { EnsureKey(); return key_; }
         }
 
+        internal CspKeyContainerInfo ContainerInfo
+        {
+            get { return new CspKeyContainerInfo(new CspParameters(ProviderType, parameters_.ProviderName, parameters_.KeyContainerName) { KeyNumber = KeyNumber }); }
+        }
+
         private int KeyNumber
         {
             get { return parameters_.KeyNumber == -1 ? AT_KEYEXCHANGE : parameters_.KeyNumber; }
@@ -117,10 +122,10 @@ namespace NortaVio.Galnevo
                     publicKeyParamSet = "1.2.643.2.2.35.1"; digestParamSet = "1.2.643.2.2.30.1"; encryptionParamSet = "1.2.643.2.2.31.1";
                     break;
                 case CPCspAlgorithmType.Gost2012_256:
-                    publicKeyParamSet = "1.2.643.2.2.35.1"; digestParamSet = "1.2.643.7.1.1.2.2"; encryptionParamSet = "1.2.643.7.1.2.5.1.1";
+                    publicKeyParamSet = "1.2.643.2.2.35.1"; digestParamSet = "1.2.643.7.1.1.2.2"; encryptionParamSet = "1.2.643.2.2.31.1";
                     break;
                 default:
-                    publicKeyParamSet = "1.2.643.7.1.2.1.2.1"; digestParamSet = "1.2.643.7.1.1.2.3"; encryptionParamSet = "1.2.643.7.1.2.5.1.1";
+                    publicKeyParamSet = "1.2.643.7.1.2.1.2.1"; digestParamSet = "1.2.643.7.1.1.2.3"; encryptionParamSet = "1.2.643.2.2.31.1";
                     break;
             }
             if (template.HasValue)

@@ -79,6 +79,8 @@ namespace NortaVio.Galnevo.Pkcs
         internal static void InitDetours()
         {
             DetourTraceHelper.InfoInitDetourAssemblyStart();
+            // Поле ищется до установки: где у CmsSigner его нет, detour не ставится.
+            _ = M_digestAlgorithmField;
             new DetourHelper(typeof(System.Security.Cryptography.Pkcs.CmsSigner), typeof(CPCmsSigner)).MakeOneDetourConstructor();
             DetourTraceHelper.InfoInitDetourAssemblySuccess();
         }

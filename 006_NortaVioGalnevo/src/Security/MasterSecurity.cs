@@ -15,8 +15,8 @@ namespace NortaVio.Galnevo.Security
     {
         #region Public methods
         /// <summary>
-        /// Returns an empty array when System.Security lacks X509CertificateExtensions, so no
-        /// detour is installed on that framework.
+        /// Leaves CPX509CertificateExtensions out when System.Security lacks X509CertificateExtensions,
+        /// so that detour is not installed on that framework; CPCmsSigner is always listed.
         /// </summary>
         internal static Type[] GetDetouredTypes()
         {
@@ -25,12 +25,13 @@ namespace NortaVio.Galnevo.Security
                  ))
             {
                 return new Type[] {                                                                        
-                                      typeof(CPX509CertificateExtensions)
+                                      typeof(CPX509CertificateExtensions),
+                                      typeof(Pkcs.CPCmsSigner)
                                   };
             }
             else
             {
-                return new Type[0];
+                return new Type[] { typeof(Pkcs.CPCmsSigner) };
             }
         }
         #endregion
