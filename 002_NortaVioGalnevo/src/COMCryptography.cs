@@ -264,7 +264,7 @@ namespace NortaVio.Galnevo
         internal static void CreateCSP(CspParameters param, ref SafeProvHandleCP hProv)
         {
             const uint CRYPT_NEWKEYSET = 0x00000008;
-            bool result = UnsafeNativeMethods.CryptAcquireContext(ref hProv, param.KeyContainerName, param.ProviderName, (uint)param.ProviderType, CRYPT_NEWKEYSET);
+            bool result = UnsafeNativeMethods.CryptAcquireContext(ref hProv, param.KeyContainerName, param.ProviderName, (uint)param.ProviderType, CRYPT_NEWKEYSET | MapCspProviderFlags(param.Flags));
             if (!result)
             {
                 throw new CryptographicException(Marshal.GetLastWin32Error());

@@ -420,7 +420,7 @@ namespace NortaVio.Galnevo.InfoPath.Server.DocumentLifetime
             DetourTraceHelper.Call();
             // With the default algorithm setting, the server's original signing path is used
             // unchanged.
-            if (Config.Current == Algorithms.Default)
+            if (Config.Current == InfoPathConfigType.DoNotSignGost)
             {
                 DetourTraceHelper.CallNotGost();
                 return PreSignOld();
