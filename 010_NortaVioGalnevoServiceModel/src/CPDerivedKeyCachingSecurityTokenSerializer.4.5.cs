@@ -328,6 +328,15 @@ namespace NortaVio.Galnevo.ServiceModel
             throw ex;
         }
 
+        /// <summary>
+        /// The start's form: the assembly is System.ServiceModel, which the parameter names.
+        /// </summary>
+        [SecurityCritical]
+        internal static void InitDetours()
+        {
+            InitDetours(MasterServiceModel.DetouredAssembly.GetName());
+        }
+
         [SecurityCritical]
         internal static void InitDetours(AssemblyName assemblyName)
         {

@@ -160,7 +160,7 @@ namespace NortaVio.Galnevo.ServiceModel
             if (this is CPSecurityContextSecurityToken)
             {
                 ThrowIfDisposed();
-                ReadOnlyCollection<IAuthorizationPolicy> collection = CPSecurityUtils.CloneAuthorizationPoliciesIfNecessary(AuthorizationPolicies);
+                ReadOnlyCollection<IAuthorizationPolicy> collection = NortaVio.Galnevo.IdentityModel.CPSecurityUtils.CloneAuthorizationPoliciesIfNecessary(AuthorizationPolicies);
                 // The direct cast throws InvalidCastException if the first key is not a
                 // CPInMemorySymmetricSecurityKey. That makes the null check on mkey below always
                 // true, so the else branch is never taken.

@@ -370,7 +370,7 @@ namespace NortaVio.Galnevo.ServiceModel
                 // Policies are cloned as needed before ret is disposed at the end of the using
                 // block.
                 ReadOnlyCollection<IAuthorizationPolicy> authorizationPolicies =
-                    CPSecurityUtils.CloneAuthorizationPoliciesIfNecessary(ret.AuthorizationPolicies);
+                    NortaVio.Galnevo.IdentityModel.CPSecurityUtils.CloneAuthorizationPoliciesIfNecessary(ret.AuthorizationPolicies);
 
                 // с новым ключом, создаем новый контекст.
                 CPSecurityContextSecurityToken cSct2 = new CPSecurityContextSecurityToken(

@@ -210,7 +210,7 @@ namespace NortaVio.Galnevo.ServiceModel
             }
             // The token holds both the session key and its wrapped form, so later message
             // encryption can use the key.
-            CPWrappedKeySecurityToken r1 = new CPWrappedKeySecurityToken(id, (SymmetricAlgorithm)symmetricAlgorithm, algorithm, wrappingToken, securityKeyIdentifier, wrappedKey);
+            CPWrappedKeySecurityToken r1 = new CPWrappedKeySecurityToken(id, symmetricAlgorithm, algorithm, wrappingToken, securityKeyIdentifier, wrappedKey);
             DetourTraceHelper.CallSuccess();
             return r1;
         }

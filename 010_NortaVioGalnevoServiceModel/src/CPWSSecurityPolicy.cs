@@ -49,10 +49,8 @@ namespace NortaVio.Galnevo.ServiceModel {
                     typeof(CPWSSecurityPolicy)
                 );
 
-                // The result of each detour is not checked, so a method that fails to redirect
-                // leaves the framework version running.
-                bRet = helper.MakeOneDetourMethod("CreateAlgorithmSuiteAssertion");
-                bRet = helper.MakeOneDetourMethod("TryImportAlgorithmSuiteAssertion");
+                helper.MakeOneDetourMethod("CreateAlgorithmSuiteAssertion");
+                helper.MakeOneDetourMethod("TryImportAlgorithmSuiteAssertion");
             }
 
             NortaVio.Galnevo.NetDetours.DetourTraceHelper.InfoInitDetourAssemblySuccess();

@@ -710,7 +710,7 @@ namespace NortaVio.Galnevo.ServiceModel
             // The token is rebuilt around the derived key, keeping every other field from the
             // runtime's token. The buffered issued-token bytes are carried along.
             token =
-                new CPBufferedGenericXmlSecurityToken(
+                CPBufferedGenericXmlSecurityToken.ctor(
                     token.TokenXml,
                     seckey,
                     token.ValidFrom,
@@ -838,7 +838,7 @@ namespace NortaVio.Galnevo.ServiceModel
             }
 
             token =
-                new CPBufferedGenericXmlSecurityToken(
+                CPBufferedGenericXmlSecurityToken.ctor(
                     token.TokenXml,
                     seckey,
                     token.ValidFrom,

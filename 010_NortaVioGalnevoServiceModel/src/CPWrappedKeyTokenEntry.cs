@@ -43,7 +43,7 @@ namespace NortaVio.Galnevo.ServiceModel
                 typeof(CPWrappedKeyTokenEntry)
             );
 
-            bool bRet = helper.MakeOneDetourMethod("CreateWrappedKeyToken");
+            helper.MakeOneDetourMethod("CreateWrappedKeyToken");
             NortaVio.Galnevo.NetDetours.DetourTraceHelper.InfoInitDetourAssemblySuccess();
         }
 

@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 using System.ServiceModel.Security;
 using System.Threading;
 using NortaVio.Galnevo.NetDetours;
-using DiagnosticUtility = CPDiagnosticUtility;
+using DiagnosticUtility = NortaVio.Galnevo.ServiceModel.CPDiagnosticUtility;
 using Resources = NortaVio.Galnevo.ServiceModel.Properties.Resources;
 
 

@@ -93,6 +93,10 @@ namespace NortaVio.Galnevo.ServiceModel {
 
     internal class CPSR {
 
+        internal const string UnableToResolveKeyInfoForUnwrappingToken = "UnableToResolveKeyInfoForUnwrappingToken";
+        internal const string EncryptedKeyWasNotEncryptedWithTheRequiredEncryptingToken = "EncryptedKeyWasNotEncryptedWithTheRequiredEncryptingToken";
+        internal const string CannotFindMatchingCrypto = "CannotFindMatchingCrypto";
+
         private static object _internalSyncObject;
         private static object InternalSyncObject
         {
