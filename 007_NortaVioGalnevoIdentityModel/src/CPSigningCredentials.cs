@@ -193,6 +193,9 @@ namespace NortaVio.Galnevo.IdentityModel
         internal static void InitDetours()
         {
             DetourTraceHelper.InfoInitDetourAssemblyStart();
+            // Поля ищутся до установки: где у SigningCredentials их нет, detour не ставится.
+            _ = m_signatureAlgorithmField;
+            _ = m_digestAlgorithmField;
 
             var detourHelper = new DetourHelper(OriginalType, typeof(CPSigningCredentials));
             detourHelper.MakeOneDetourConstructor();

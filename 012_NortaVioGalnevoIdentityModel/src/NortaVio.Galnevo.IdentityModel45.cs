@@ -21,7 +21,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Security.Permissions;
-using NortaVio.Galnevo.Base;
 using NortaVio.Galnevo.IdentityModel.Properties;
 using System.Security;
 using NortaVio.Galnevo.NetDetours;
