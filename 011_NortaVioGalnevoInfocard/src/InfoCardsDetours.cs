@@ -20,7 +20,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.IdentityModel.Tokens;
 using NortaVio.Galnevo.NetDetours;
 using NortaVio.Galnevo.ServiceModel;
-using NortaVio.Galnevo.IdentityModel.Selectors;
 
 ///Microsoft.InfoCards.RemoteTokenFactory
 namespace NortaVio.Galnevo.Infocard
