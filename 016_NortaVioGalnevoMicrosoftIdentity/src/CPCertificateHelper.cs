@@ -14,7 +14,6 @@ using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using Microsoft.IdentityServer;
-using NortaVio.Galnevo.Cryptography;
 using NortaVio.Galnevo.MicrosoftIdentityServer;
 
 namespace NortaVio.Galnevo.MicrosoftIdentityServer

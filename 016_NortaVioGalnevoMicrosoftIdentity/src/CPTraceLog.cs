@@ -116,7 +116,7 @@ namespace NortaVio.Galnevo.MicrosoftIdentityServer
         /// </summary>
         private object _this;
 
-        public void Error(string name, object[] args)
+        public void Error(string name, params object[] args)
         {
             // args travels as a single array element matching the object[] parameter. Exceptions
             // thrown inside TraceLog.Error arrive wrapped in TargetInvocationException.

@@ -17,6 +17,7 @@ namespace NortaVio.Galnevo.Tests
             // The provider stand-in keeps its key containers under this folder.
             Environment.SetEnvironmentVariable("NORTAVIO_KEYSTORE", Path.Combine(Path.GetTempPath(), "nortavio-tests-" + Guid.NewGuid().ToString("N")));
             Trace.Listeners.Add(new Collector());
+            GC.KeepAlive(typeof(Microsoft.Rtc.MRAS.Crypto)); // 015 finds its host among the loaded assemblies
             // 013 reads its settings from HKLM: Mono keeps it under MONO_REGISTRY_PATH, here a folder of this run.
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "nortavio-registry-" + Guid.NewGuid().ToString("N")));
             // 013 looks the forms server up by the name given it first (GetDetouredProcAddress stores it once): the stand-in's.

@@ -1,0 +1,8 @@
+// Stand-in for the federation server's Microsoft.IdentityServer assembly (not the real host): 016
+// names this namespace in a using and uses none of its types, so it holds one empty class.
+namespace Microsoft.IdentityServer.PolicyModel.Configuration
+{
+    public static class ConfigurationNamespace
+    {
+    }
+}
