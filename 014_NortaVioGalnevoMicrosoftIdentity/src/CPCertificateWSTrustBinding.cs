@@ -5,7 +5,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security;
 using System.ServiceModel.Security;
 using System.Threading;
-using NortaVio.Galnevo.Base;
 using NortaVio.Galnevo.NetDetours;
 using NortaVio.Galnevo.ServiceModel;
 using NortaVio.Galnevo.MicrosoftIdentityServer.Service;

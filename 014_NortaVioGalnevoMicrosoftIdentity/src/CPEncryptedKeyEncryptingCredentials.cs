@@ -1,6 +1,8 @@
 using System;
 using System.IdentityModel.Tokens;
 using Microsoft.IdentityModel.SecurityTokenService;
+using EncryptingCredentials = Microsoft.IdentityModel.SecurityTokenService.EncryptingCredentials;
+using EncryptedKeyEncryptingCredentials = Microsoft.IdentityModel.SecurityTokenService.EncryptedKeyEncryptingCredentials;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security;

@@ -1,6 +1,10 @@
 using NortaVio.Galnevo.NetDetours;
 using Microsoft.IdentityModel.SecurityTokenService;
 using Microsoft.IdentityModel.Tokens;
+using SecurityTokenHandler = Microsoft.IdentityModel.Tokens.SecurityTokenHandler;
+using EncryptedSecurityToken = Microsoft.IdentityModel.Tokens.EncryptedSecurityToken;
+using EncryptedSecurityTokenHandler = Microsoft.IdentityModel.Tokens.EncryptedSecurityTokenHandler;
+using EncryptingCredentials = Microsoft.IdentityModel.SecurityTokenService.EncryptingCredentials;
 using System;
 using System.IdentityModel.Selectors;
 using System.IdentityModel.Tokens;

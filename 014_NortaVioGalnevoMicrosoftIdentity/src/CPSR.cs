@@ -102,7 +102,7 @@ namespace NortaVio.Galnevo.MicrosoftIdentityModel
         #endregion
 
         #region Internal Detour Wrappers
-        public static string GetString(string name, object[] args)
+        public static string GetString(string name, params object[] args)
         {
             // This is a static call, so the target is null. The args array is passed as a single
             // element, so an empty array yields the unformatted resource string.

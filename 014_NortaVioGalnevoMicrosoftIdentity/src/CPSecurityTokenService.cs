@@ -4,6 +4,11 @@ using Microsoft.IdentityModel.Protocols;
 using Microsoft.IdentityModel.Protocols.WSTrust;
 using Microsoft.IdentityModel.SecurityTokenService;
 using Microsoft.IdentityModel.Tokens;
+using SecurityTokenDescriptor = Microsoft.IdentityModel.Tokens.SecurityTokenDescriptor;
+using ProofDescriptor = Microsoft.IdentityModel.Tokens.ProofDescriptor;
+using AsymmetricProofDescriptor = Microsoft.IdentityModel.Tokens.AsymmetricProofDescriptor;
+using EncryptingCredentials = Microsoft.IdentityModel.SecurityTokenService.EncryptingCredentials;
+using EncryptedKeyEncryptingCredentials = Microsoft.IdentityModel.SecurityTokenService.EncryptedKeyEncryptingCredentials;
 using System;
 using System.IdentityModel.Tokens;
 

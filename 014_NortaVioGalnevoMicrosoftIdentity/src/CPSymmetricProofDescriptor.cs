@@ -6,6 +6,8 @@ namespace NortaVio.Galnevo.MicrosoftIdentityModel
     using Microsoft.IdentityModel.Protocols.WSTrust;
     using Microsoft.IdentityModel.SecurityTokenService;
     using Microsoft.IdentityModel.Tokens;
+    using EncryptingCredentials = Microsoft.IdentityModel.SecurityTokenService.EncryptingCredentials;
+    using ProofDescriptor = Microsoft.IdentityModel.Tokens.ProofDescriptor;
 
     using NortaVio.Galnevo.NetDetours;
     using NortaVio.Galnevo.Xml;

@@ -1,6 +1,5 @@
 namespace NortaVio.Galnevo.MicrosoftIdentityModel
 {
-    using System.IdentityModel.ProtocolHelpers;
     using System.IdentityModel.Tokens;
     using System.Security;
     using NortaVio.Galnevo.NetDetours;

@@ -3,11 +3,11 @@ namespace NortaVio.Galnevo.MicrosoftIdentityModel
     using System.ServiceModel.Security.Tokens;
     using System.Security;
 
-    using System.IdentityModel.ProtocolHelpers;
     using System.Security.Cryptography.X509Certificates;
     using System.IdentityModel.Tokens;
 
     using Microsoft.IdentityModel.SecurityTokenService;
+    using EncryptingCredentials = Microsoft.IdentityModel.SecurityTokenService.EncryptingCredentials;
     using Microsoft.IdentityModel.Tokens;
     using Microsoft.IdentityModel.Protocols.WSTrust;
 
@@ -50,6 +50,43 @@ namespace NortaVio.Galnevo.MicrosoftIdentityModel
                 return DetourHelper.GetProcAddress(SrcConstructor);
             else
                 return new System.IntPtr(-2);
+        }
+
+        /// <summary>
+        /// Конструктор-замена: ГОСТ-сертификат получает ГОСТ-транспорт ключа, прочие - RSA-OAEP
+        /// </summary>
+        [SecuritySafeCritical]
+        internal CPX509EncryptingCredentials(X509SecurityToken token)
+        {
+            DetourTraceHelper.Call();
+            base.SecurityKey = token.SecurityKeys[0];
+            base.SecurityKeyIdentifier = new SecurityKeyIdentifier(token.CreateKeyIdentifierClause<X509IssuerSerialKeyIdentifierClause>());
+            base.Algorithm = GetEncryptionAlgorithm(token.Certificate);
+            // The framework's private certificate field is set by reflection because this
+            // constructor replaces the framework one that would set it.
+            this.certificate = token.Certificate;
+            DetourTraceHelper.CallSuccess();
+        }
+
+        private X509Certificate2 certificate
+        {
+            [SecurityCritical]
+            get { return (X509Certificate2)OriginalType.GetField("certificate", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(this); }
+            [SecurityCritical]
+            set { OriginalType.GetField("certificate", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, value); }
+        }
+
+        // Use the wire-transport encryption if it is a GOST certificate.
+        static private string GetEncryptionAlgorithm(X509Certificate2 cert)
+        {
+            if (CryptoHelper.IsGostCertificate(cert))
+                return "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2001";
+            if (CryptoHelper.IsGost2012_256Certificate(cert))
+                return "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256";
+            if (CryptoHelper.IsGost2012_512Certificate(cert))
+                return "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-512";
+            // Non-GOST certificates get RSA-OAEP key transport.
+            return "http://www.w3.org/2001/04/xmlenc#rsa-oaep-mgf1p";
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
