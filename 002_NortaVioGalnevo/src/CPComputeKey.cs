@@ -4,8 +4,8 @@
  * and computes the key at once, so GetKeyValue only hands back stored bytes. SessKeyVKO masks the
  * certificate's own public key blob with a hash of the passphrase and agrees a session key against
  * the private key through TryXbyVKO, retrying with an altered blob on failure. That session key
- * handle seeds a Gost28147 provider, and ComputeKeyForHash then builds the output buffer from a
- * hashed seed of key name and issuer name plus the passphrase hash.
+ * handle seeds a Gost28147 provider, and ComputeKeyForHash then returns the HMAC, under that key,
+ * of a buffer built from a hashed seed of key name and issuer name plus the passphrase hash.
  */
 using System;
 using System.Linq;
@@ -326,7 +326,7 @@ namespace NortaVio.Galnevo
                         pbResult = stream.ToArray();
                     } // using stream
 
-                    hmac.ComputeHash(pbResult);
+                    pbResult = hmac.ComputeHash(pbResult);
                 } // digest
             } //hmac
             return pbResult;

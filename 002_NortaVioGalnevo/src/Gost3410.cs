@@ -39,18 +39,6 @@ namespace NortaVio.Galnevo
         {
         }
 
-        [ComVisible(false)]
-        new static public Gost3410 Create()
-        {
-            return Create(typeof(Gost3410).FullName);
-        }
-
-        [ComVisible(false)]
-        new static public Gost3410 Create(string algName)
-        {
-            return (Gost3410)CryptoConfig.CreateFromName(algName);
-        }
-
         public override string SignatureAlgorithm
         {
             get { return "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102001-gostr3411"; }

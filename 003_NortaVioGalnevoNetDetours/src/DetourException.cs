@@ -9,11 +9,7 @@ namespace NortaVio.Galnevo.NetDetours
     [Serializable]
     public class DetourException : Exception
     {
-        public DetourException() : base(Resources.GeneralDetourException) { }
-
         public DetourException(string message) : base(message) { }
-
-        public DetourException(string message, Exception inner) : base(message, inner) { }
     }
 
     /// <summary>

@@ -111,10 +111,21 @@ namespace NortaVio.Galnevo.IdentityModel
             }
         }
 
+        /// <summary>
+        /// Where the framework class has no such getter (Mono's keeps only the certificate, which
+        /// "certificate" mirrors), the key is the certificate's.
+        /// </summary>
+        bool KeyFromCertificate(string getter)
+        {
+            return certificate != null && OriginalType.GetMethod(getter, BindingFlags.Instance | BindingFlags.NonPublic) == null;
+        }
+
         AsymmetricAlgorithm PrivateKey
         {
             get
             {
+                if (KeyFromCertificate("get_PrivateKey"))
+                    return certificate.PrivateKey;
                 // Invoke on "this" works only because "this" is the framework key object once the
                 // detour is active.
                 return (AsymmetricAlgorithm)PrivateKeyMethod.Invoke(this, new object[] {});
@@ -154,6 +165,8 @@ namespace NortaVio.Galnevo.IdentityModel
         {
             get
             {
+                if (KeyFromCertificate("get_PublicKey"))
+                    return certificate.PublicKey;
                 return (PublicKey)PublicKeyMethod.Invoke(this, new object[] { });
             }
         }
@@ -274,7 +287,7 @@ namespace NortaVio.Galnevo.IdentityModel
             else
             {
                 // Chooses the accessor that matches the reflected getter's return type.
-                if (PublicKeyMethod.ReturnType == typeof(AsymmetricAlgorithm))
+                if (!KeyFromCertificate("get_PublicKey") && PublicKeyMethod.ReturnType == typeof(AsymmetricAlgorithm))
                 {
                     return this.PublicKeyAsym;
                 }
@@ -379,7 +392,7 @@ namespace NortaVio.Galnevo.IdentityModel
             if(signatureDescription != null)
             {
                 AsymmetricAlgorithm keyAlg;
-                if (PublicKeyMethod.ReturnType == typeof(AsymmetricAlgorithm))
+                if (!KeyFromCertificate("get_PublicKey") && PublicKeyMethod.ReturnType == typeof(AsymmetricAlgorithm))
                 {
                     keyAlg = this.PublicKeyAsym;                   
                 }

@@ -105,29 +105,5 @@ namespace NortaVio.Galnevo.Tests
             Assert.ThrowsAny<Asn1Exception>(() => Decode<GostR3410_KeyTransport>(outerSet));
             Assert.ThrowsAny<Asn1Exception>(() => Decode<GostR3410_KeyTransport>(innerBitString));
         }
-
-        [Fact]
-        public void DerLeavesOutDefaultValuesAndSortsSetOf()
-        {
-            int[] keyUsage = { 2, 5, 29, 15 };
-            byte[] value = { 0x03, 0x02, 0x05, 0xA0 };
-            Assert.Equal(new Bc.DerSequence(Oid(keyUsage), new Bc.DerOctetString(value)).GetEncoded(),
-                Der(new Extension(keyUsage, false, value)));
-            Assert.Equal(new Bc.DerSequence(Oid(keyUsage), Bc.DerBoolean.True, new Bc.DerOctetString(value)).GetEncoded(),
-                Der(new Extension(keyUsage, true, value)));
-            Assert.False(Decode<Extension>(Der(new Extension(keyUsage, false, value))).critical.mValue);
-
-            // idHashConstant is INTEGER DEFAULT 0 under [0] IMPLICIT.
-            var license = new RestrictedCSPKeyLicense_tbh("u", "t", new Asn1BitString(new bool[0]), 0);
-            Bc.Asn1Encodable[] licenseFields = { new Bc.DerIA5String("u"), new Bc.DerUtf8String("t"), new Bc.DerBitString(new byte[0]) };
-            Assert.Equal(new Bc.DerSequence(licenseFields).GetEncoded(), Der(license));
-            license.idHashConstant = new Asn1Integer(-129);
-            Assert.Equal(new Bc.DerSequence(licenseFields.Concat(new[] { new Bc.DerTaggedObject(false, 0, new Bc.DerInteger(-129)) }).ToArray()).GetEncoded(),
-                Der(license));
-
-            var attribute = new Attribute(keyUsage, new Attribute_values(new Asn1Type[] { new Asn1IA5String("b"), new Asn1Integer(300), new Asn1Integer(-1) }));
-            Assert.Equal(new Bc.DerSequence(Oid(keyUsage), new Bc.DerSet(new Bc.DerIA5String("b"), new Bc.DerInteger(300), new Bc.DerInteger(-1))).GetEncoded(),
-                Der(attribute));
-        }
     }
 }

@@ -136,13 +136,15 @@ namespace NortaVio.Galnevo.Tests
         }
 
         [Fact]
-        public void PassphraseKeyDependsOnThePassphrase()
+        public void PassphraseKeyDependsOnThePassphraseAndTheCertificatesKey()
         {
             Started.Ensure();
             var certificate = TestCertificates.GostInContainer();
             byte[] first = new CPComputeKey("secret", certificate, "key").GetKeyValue();
             Assert.Equal(first, new CPComputeKey("secret", certificate, "key").GetKeyValue());
             Assert.NotEqual(first, new CPComputeKey("other", certificate, "key").GetKeyValue());
+            // Another key pair under the same issuer gives another key for the same passphrase.
+            Assert.NotEqual(first, new CPComputeKey("secret", TestCertificates.GostInContainer(), "key").GetKeyValue());
         }
     }
 }

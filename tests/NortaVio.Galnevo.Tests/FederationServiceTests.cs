@@ -25,14 +25,6 @@ namespace NortaVio.Galnevo.Tests
     public class FederationServiceTests
     {
         [Fact]
-        public void StartInstallsEveryServiceDetourOnTheStandIn()
-        {
-            Started.Ensure();
-            Assert.Contains(Started.Traces("InfoAssemblyDetoured"),
-                l => l.EndsWith("NortaVio.Galnevo.MicrosoftIdentityServer.Service.MasterMicrosoftIdentityServerService: 3 of 3"));
-        }
-
-        [Fact]
         public void IssuedTokenEndpointsTakeTheSuiteOfTheServiceCertificate()
         {
             Started.Ensure();

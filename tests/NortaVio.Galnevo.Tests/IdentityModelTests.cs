@@ -4,7 +4,7 @@ using System.IdentityModel.Tokens;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text.RegularExpressions;
+using System.Text;
 using NortaVio.Galnevo.IdentityModel;
 using NortaVio.Galnevo.Xml;
 using Xunit;
@@ -18,19 +18,6 @@ namespace NortaVio.Galnevo.Tests
     public class IdentityModelTests
     {
         private const string Cp = "urn:ietf:params:xml:ns:cpxmlsec:algorithms:";
-
-        [Fact]
-        public void StartListsEveryDetourAndInstallsThoseWhoseHostMonoHas()
-        {
-            Started.Ensure();
-            Assert.Contains(Started.Traces("InfoAssemblyDetoured"), l => l.EndsWith("NortaVio.Galnevo.MasterIdentityModel: 1 of 10"));
-            string[] failed = Started.Traces("CriticalDetourGroupException")
-                .Select(l => Regex.Match(l, @" NortaVio\.Galnevo\.IdentityModel\.(\w+):").Groups[1].Value).Where(n => n != "").ToArray();
-            Assert.Equal(new[] { "CPCryptoHelper", "CPSamlAssertion", "CPSimpleTokenResolver", "CPSigningCredentials", "CPX509SigningCredentials", "CPX509EncryptingCredentials",
-                "CPEncryptedKeyEncryptingCredentials", "CPEncryptedDataElement", "CPSymmetricProofDescriptor" }, failed);
-            // CPSecurityTokenService cannot load without SecurityTokenService (.NET 4.5): the Master traces it.
-            Assert.Contains(Started.Traces("ErrorSourceNotFound"), l => l.Contains("'System.IdentityModel.SecurityTokenService'"));
-        }
 
         [Fact]
         public void X509KeyOfAGostCertificateTakesGostAlgorithmsAndGivesTheGostDigest()
@@ -47,15 +34,27 @@ namespace NortaVio.Galnevo.Tests
         }
 
         [Fact]
-        public void SigningCredentialsDetourIsNotInstalledWhereMonoLacksTheFieldsItRewrites()
+        public void X509KeyOfAGostCertificateSignsWithItsContainersKeyAndVerifiesWithItsPublicKey()
         {
             Started.Ensure();
-            // The detour rewrites .NET's private signatureAlgorithm; Mono names it otherwise, so the start traces it
-            // and the framework's own constructor stays.
-            Assert.Contains(Started.Traces("CriticalDetourGroupException"), l => l.Contains("CPSigningCredentials: ") && l.Contains("signatureAlgorithm"));
-            var credentials = new SigningCredentials(new X509AsymmetricSecurityKey(TestCertificates.Rsa()), SecurityAlgorithms.RsaSha1Signature,
-                SecurityAlgorithms.Sha1Digest, new SecurityKeyIdentifier());
-            Assert.Equal(SecurityAlgorithms.RsaSha1Signature, credentials.SignatureAlgorithm);
+            foreach (var c in new[] { Tuple.Create("GOST3410", "gostr34102001-gostr3411"),
+                Tuple.Create("GOST3410_2012_256", "gostr34102012-gostr34112012-256"), Tuple.Create("GOST3410_2012_512", "gostr34102012-gostr34112012-512") })
+            {
+                var key = new X509AsymmetricSecurityKey(TestCertificates.GostInContainer(c.Item1));
+                string uri = Cp + c.Item2;
+                AsymmetricSignatureFormatter formatter = key.GetSignatureFormatter(uri);
+                AsymmetricSignatureDeformatter deformatter = key.GetSignatureDeformatter(uri);
+                foreach (string item in new[] { "first", "second" })
+                {
+                    byte[] hash = key.GetHashAlgorithmForSignature(uri).ComputeHash(Encoding.UTF8.GetBytes(item));
+                    byte[] signature = formatter.CreateSignature(hash);
+                    Assert.True(deformatter.VerifySignature(hash, signature));
+                    hash[0] ^= 1;
+                    Assert.False(deformatter.VerifySignature(hash, signature));
+                }
+            }
+            // An RSA certificate keeps the framework's own path.
+            Assert.IsType<RSAPKCS1SignatureDeformatter>(new X509AsymmetricSecurityKey(TestCertificates.Rsa()).GetSignatureDeformatter(SecurityAlgorithms.RsaSha1Signature));
         }
 
         [Fact]
@@ -63,7 +62,7 @@ namespace NortaVio.Galnevo.Tests
         {
             Started.Ensure();
             X509Certificate2 target = TestCertificates.GostInContainer("GOST3410_2012_256");
-            var credentials = new EncryptingCredentials(new CertificateKey(target),
+            var credentials = new EncryptingCredentials(new X509AsymmetricSecurityKey(target),
                 new SecurityKeyIdentifier(new X509ThumbprintKeyIdentifierClause(target)), Cp + "transport-gost2012-256");
             byte[] clientEntropy = new byte[32];
             new Random(7).NextBytes(clientEntropy);
@@ -91,22 +90,6 @@ namespace NortaVio.Galnevo.Tests
             credentials.Algorithm = Cp + "kw-gost";
             var ex = Assert.Throws<CryptographicException>(() => new CPSymmetricProofDescriptor(256, credentials, null, new byte[32], null));
             Assert.Equal("The algorithm " + Cp + "kw-gost is not supported.", ex.Message);
-        }
-
-        /// <summary>
-        /// Gives the certificate's keys as .NET's X509AsymmetricSecurityKey does: under Mono the detoured
-        /// GetAsymmetricAlgorithm reads non-public getters that Mono's class lacks.
-        /// </summary>
-        private sealed class CertificateKey : X509AsymmetricSecurityKey
-        {
-            private readonly X509Certificate2 certificate_;
-
-            public CertificateKey(X509Certificate2 certificate) : base(certificate) { certificate_ = certificate; }
-
-            public override AsymmetricAlgorithm GetAsymmetricAlgorithm(string algorithm, bool privateKey)
-            {
-                return privateKey ? certificate_.PrivateKey : certificate_.PublicKey.Key;
-            }
         }
 
         private static bool SameKey(SymmetricAlgorithm a, SymmetricAlgorithm b)

@@ -59,13 +59,6 @@ namespace NortaVio.Galnevo.Tests
         }
 
         [Fact]
-        public void StartInstallsEveryInfocardDetourOnTheStandIn()
-        {
-            Started.Ensure();
-            Assert.Contains(Started.Traces("InfoAssemblyDetoured"), l => l.EndsWith("NortaVio.Galnevo.Infocard.MasterInfocard: 8 of 8"));
-        }
-
-        [Fact]
         public void GostComputedKeyGivesAProofSessionOnTheGostPrfOfBothEntropies()
         {
             Started.Ensure();

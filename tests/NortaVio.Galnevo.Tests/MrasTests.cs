@@ -23,6 +23,11 @@ namespace NortaVio.Galnevo.Tests
             byte[] named = Crypto.ComputeKeyForPassPhraseSHA256("turn", "meeting-1", cert);
             Assert.Equal(new CPComputeKey("meeting-1", cert, "turn").GetKeyValue(), named);
             Assert.NotEqual(named, Crypto.ComputeKeyForPassPhraseSHA256("turn", "meeting-2", cert));
+
+            // Another key pair gives other keys for the same passphrase.
+            var other = TestCertificates.GostInContainer();
+            Assert.NotEqual(key, Crypto.ComputeKeyForPassPhrase("meeting-1", other));
+            Assert.NotEqual(named, Crypto.ComputeKeyForPassPhraseSHA256("turn", "meeting-1", other));
         }
 
         [Fact]

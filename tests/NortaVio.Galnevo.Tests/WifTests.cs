@@ -42,21 +42,22 @@ namespace NortaVio.Galnevo.Tests
         private static readonly byte[] Client = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
 
         [Fact]
-        public void StartInstallsEveryWifDetourOnTheStandIn()
+        public void StsForAGostCertificateIssuesAGost28147TokenKeyThatTheRelyingPartyUnwrapsAndAGostProofToken()
         {
             Started.Ensure();
-            Assert.Contains(Started.Traces("InfoAssemblyDetoured"), l => l.EndsWith("NortaVio.Galnevo.MicrosoftIdentityModel.MasterMicrosoftIdentityModel: 9 of 9"));
-        }
-
-        [Fact]
-        public void StsForAGostCertificateIssuesAGost28147TokenKeyAndAGostProofToken()
-        {
-            Started.Ensure();
-            var sts = new Sts(GostCredentials(TestCertificates.Gost2001()));
+            X509Certificate2 certificate = TestCertificates.GostInContainer();
+            var relyingParty = new X509EncryptingCredentials(certificate);
+            Assert.Equal(Cp + "transport-gost2001", relyingParty.Algorithm);
+            var sts = new Sts(relyingParty);
             var request = new RequestSecurityToken { KeySizeInBits = 256, Entropy = new Entropy(Client, null) };
             RequestSecurityTokenResponse response = sts.Issue(null, request);
-            Assert.Equal(Cp + "gost28147", sts.Descriptor.EncryptingCredentials.Algorithm);
-            Assert.IsType<CPInMemorySymmetricSecurityKey>(sts.Descriptor.EncryptingCredentials.SecurityKey);
+            EncryptingCredentials tokenKey = sts.Descriptor.EncryptingCredentials;
+            Assert.Equal(Cp + "gost28147", tokenKey.Algorithm);
+            Assert.IsType<CPInMemorySymmetricSecurityKey>(tokenKey.SecurityKey);
+            var clause = (EncryptedKeyIdentifierClause)tokenKey.SecurityKeyIdentifier[0];
+            Assert.Same(relyingParty.SecurityKeyIdentifier, clause.EncryptingKeyIdentifier);
+            SymmetricAlgorithm unwrapped = CPEncryptedXml.DecryptKeyClass(clause.GetEncryptedKey(), (Gost3410)certificate.PrivateKey, Cp + "gost28147");
+            Assert.True(SameKey(((SymmetricSecurityKey)tokenKey.SecurityKey).GetSymmetricAlgorithm(Cp + "gost28147"), unwrapped));
             Assert.Equal(Cp + "ck-p-gostr3411", response.RequestedProofToken.ComputedKeyAlgorithm);
             // The GOST proof key combines both entropies: the client must send its own.
             request.Entropy = null;
@@ -68,7 +69,7 @@ namespace NortaVio.Galnevo.Tests
         {
             Started.Ensure();
             X509Certificate2 target = TestCertificates.GostInContainer();
-            var proof = new SymmetricProofDescriptor(256, GostCredentials(target), null, Client, null);
+            var proof = new SymmetricProofDescriptor(256, new X509EncryptingCredentials(target), null, Client, null);
             var response = new RequestSecurityTokenResponse();
             proof.ApplyTo(response);
             Assert.Equal(256, response.KeySizeInBits);
@@ -79,24 +80,7 @@ namespace NortaVio.Galnevo.Tests
             SymmetricAlgorithm atTarget = CPEncryptedXml.DecryptKeyClass(clause.GetEncryptedKey(), (Gost3410)target.PrivateKey, Cp + "gost28147");
             Assert.True(SameKey(((SymmetricSecurityKey)client.SecurityKeys[0]).GetSymmetricAlgorithm(Cp + "gost28147"), atTarget));
             // A GOST proof key has 256 bits.
-            Assert.Throws<ArgumentOutOfRangeException>(() => new SymmetricProofDescriptor(128, GostCredentials(target), null, new byte[16], null));
-        }
-
-        [Fact]
-        public void CredentialsOfAGostCertificateWrapANewGost28147SessionKey()
-        {
-            Started.Ensure();
-            X509Certificate2 certificate = TestCertificates.GostInContainer();
-            var wrapping = new X509EncryptingCredentials(certificate);
-            Assert.Equal(Cp + "transport-gost2001", wrapping.Algorithm);
-            Assert.Same(certificate, wrapping.Certificate);
-            wrapping.SecurityKey = new CertificateKey(certificate);
-
-            var session = new EncryptedKeyEncryptingCredentials(wrapping, 256, Cp + "gost28147");
-            var clause = (EncryptedKeyIdentifierClause)session.SecurityKeyIdentifier[0];
-            Assert.Same(wrapping.SecurityKeyIdentifier, clause.EncryptingKeyIdentifier);
-            SymmetricAlgorithm unwrapped = CPEncryptedXml.DecryptKeyClass(clause.GetEncryptedKey(), (Gost3410)certificate.PrivateKey, Cp + "gost28147");
-            Assert.True(SameKey(((SymmetricSecurityKey)session.SecurityKey).GetSymmetricAlgorithm(Cp + "gost28147"), unwrapped));
+            Assert.Throws<ArgumentOutOfRangeException>(() => new SymmetricProofDescriptor(128, new X509EncryptingCredentials(target), null, new byte[16], null));
         }
 
         [Fact]
@@ -154,12 +138,6 @@ namespace NortaVio.Galnevo.Tests
             Assert.Equal(32, proofKey.GetKeyBytes().Length);
         }
 
-        private static EncryptingCredentials GostCredentials(X509Certificate2 certificate)
-        {
-            return new EncryptingCredentials { SecurityKey = new CertificateKey(certificate),
-                SecurityKeyIdentifier = new SecurityKeyIdentifier(new X509ThumbprintKeyIdentifierClause(certificate)), Algorithm = Cp + "transport-gost2001" };
-        }
-
         private static bool SameKey(SymmetricAlgorithm a, SymmetricAlgorithm b)
         {
             byte[] data = new byte[16];
@@ -200,22 +178,6 @@ namespace NortaVio.Galnevo.Tests
             public override void WriteToken(XmlWriter writer, SecurityToken token)
             {
                 writer.WriteElementString("user", ((UserNameSecurityToken)token).UserName);
-            }
-        }
-
-        /// <summary>
-        /// Gives the certificate's keys as .NET's X509AsymmetricSecurityKey does: under Mono the detoured
-        /// GetAsymmetricAlgorithm reads non-public getters that Mono's class lacks.
-        /// </summary>
-        private sealed class CertificateKey : X509AsymmetricSecurityKey
-        {
-            private readonly X509Certificate2 certificate_;
-
-            public CertificateKey(X509Certificate2 certificate) : base(certificate) { certificate_ = certificate; }
-
-            public override AsymmetricAlgorithm GetAsymmetricAlgorithm(string algorithm, bool privateKey)
-            {
-                return privateKey ? certificate_.PrivateKey : certificate_.PublicKey.Key;
             }
         }
     }

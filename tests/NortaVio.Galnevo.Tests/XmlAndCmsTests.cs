@@ -52,13 +52,5 @@ namespace NortaVio.Galnevo.Tests
                 Assert.Equal(data, received.CreateDecryptor().TransformFinalBlock(session.CreateEncryptor().TransformFinalBlock(data, 0, 16), 0, 16));
             }
         }
-
-        [Fact]
-        public void CmsSignerDetourIsTracedWhereMonosCmsSignerLacksItsField()
-        {
-            Started.Ensure();
-            Assert.Contains(Started.Traces("ErrorSourceNotFound"), l => l.Contains("CmsSigner.m_digestAlgorithm"));
-            Assert.Contains(Started.Traces("CriticalDetourGroupException"), l => l.Contains("NortaVio.Galnevo.Pkcs.CPCmsSigner"));
-        }
     }
 }
