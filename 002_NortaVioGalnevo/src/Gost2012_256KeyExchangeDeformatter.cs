@@ -79,11 +79,13 @@ namespace NortaVio.Galnevo
             // The agreement pairs the held private key with the sender's ephemeral public
             // parameters. The sender computed the same secret from its ephemeral private key and
             // this key's public part, so both sides derive the same wrapping key.
-            GostSharedSecretAlgorithm sa = gostKey_.CreateAgree(transport.TransportParameters);
-            // The wrapped bytes are read back in the XML-wrapped form the sender stored them in.
-            // They are always unwrapped with NortaVio12KeyWrap, so the sender must have wrapped
-            // with that method.
-            return sa.Unwrap(transport.SessionEncryptedKey.GetXmlWrappedKey(), GostKeyWrapMethod.NortaVio12KeyWrap);
+            using (GostSharedSecretAlgorithm sa = gostKey_.CreateAgree(transport.TransportParameters))
+            {
+                // The wrapped bytes are read back in the XML-wrapped form the sender stored them in.
+                // They are always unwrapped with NortaVio12KeyWrap, so the sender must have wrapped
+                // with that method.
+                return sa.Unwrap(transport.SessionEncryptedKey.GetXmlWrappedKey(), GostKeyWrapMethod.NortaVio12KeyWrap);
+            }
         }
 
         /// <summary>
