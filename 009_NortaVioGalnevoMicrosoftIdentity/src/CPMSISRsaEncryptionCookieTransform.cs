@@ -182,6 +182,9 @@ namespace NortaVio.Galnevo.MicrosoftIdentityServer.Service
                 } catch (FormatException) {
                     DetourTraceHelper.CallIgnore();
                     return DecodeOld(encoded);
+                } catch (EndOfStreamException) {
+                    DetourTraceHelper.CallIgnore();
+                    return DecodeOld(encoded);
                 }
             }
             if (marker.Equals(CPServiceState.PassiveGostMarker, StringComparison.CurrentCultureIgnoreCase)) {
@@ -243,14 +246,15 @@ namespace NortaVio.Galnevo.MicrosoftIdentityServer.Service
                     using (BinaryReader reader = new BinaryReader(ms)) {
                         int length = reader.ReadInt32();
                         byte[] encryptedKey = reader.ReadBytes(length);
-                        SymmetricAlgorithm decryptingKey = keyExchange.DecryptKeyExchangeData(encryptedKey);
-                        int ivLength = reader.ReadInt32();
-                        byte[] encryptedIV = reader.ReadBytes(ivLength);
-                        decryptingKey.IV = encryptedIV;
-                        using (ICryptoTransform decryptor = decryptingKey.CreateDecryptor()) {
-                            byte[] output = decryptor.TransformFinalBlock(encryptedValue, 0, encryptedValue.Length);
-                            DetourTraceHelper.CallSuccess();
-                            return output;
+                        using (SymmetricAlgorithm decryptingKey = keyExchange.DecryptKeyExchangeData(encryptedKey)) {
+                            int ivLength = reader.ReadInt32();
+                            byte[] encryptedIV = reader.ReadBytes(ivLength);
+                            decryptingKey.IV = encryptedIV;
+                            using (ICryptoTransform decryptor = decryptingKey.CreateDecryptor()) {
+                                byte[] output = decryptor.TransformFinalBlock(encryptedValue, 0, encryptedValue.Length);
+                                DetourTraceHelper.CallSuccess();
+                                return output;
+                            }
                         }
                     }
                 }
