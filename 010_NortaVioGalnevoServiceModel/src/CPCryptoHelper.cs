@@ -160,6 +160,8 @@ namespace NortaVio.Galnevo.ServiceModel
             // The IV is the first block at offset. For example, with a 64-bit block the first 8
             // bytes are the IV, and count minus 8 bytes are decrypted.
             int blockSizeBytes = symGost.BlockSize / 8;
+            if (count < blockSizeBytes)
+                throw CPDiagnosticUtility.ExceptionUtility.ThrowHelperError(new MessageSecurityException(CPSR.GetString("DecryptionFailed")));
             byte[] iv = new byte[blockSizeBytes];
             Buffer.BlockCopy(cipherText, offset, iv, 0, iv.Length);
             // ISO10126 decryption only reads the final pad-length byte, so it also strips the
