@@ -773,8 +773,8 @@ namespace NortaVio.Galnevo.ServiceModel {
         {
             get
             {
-                // Offset is passed both to GenerateGostDerivedKey and to GenerateDerivedKey during
-                // derivation.
+                // A non-negative Offset is passed both to GenerateGostDerivedKey and to
+                // GenerateDerivedKey during derivation.
                 return (int)OffsetMethod.Invoke(That, new object[] { });
             }
         }
@@ -923,6 +923,7 @@ namespace NortaVio.Galnevo.ServiceModel {
                 {
                     int num = this.Generation;
                     int length = this.Length;
+                    offset = num * length;
                 }
                 else
                 {
@@ -934,16 +935,16 @@ namespace NortaVio.Galnevo.ServiceModel {
                 var inMemoryKey = tokenToDeriveKey as CPInMemorySymmetricSecurityKey;
                 CPInMemorySymmetricSecurityKey gostDerivedKey;
                 // An in-memory key derives the GOST key itself from the algorithm URI, label,
-                // nonce and Offset; Length is not passed on this path.
+                // nonce and offset; Length is not passed on this path.
                 if (inMemoryKey != null)
                 {
-                    gostDerivedKey = inMemoryKey.GenerateGostDerivedKey(this.keyDerivationAlgorithm, label, this.nonce, this.Offset); 
+                    gostDerivedKey = inMemoryKey.GenerateGostDerivedKey(this.keyDerivationAlgorithm, label, this.nonce, offset); 
                 }
                 else
                 { 
-                    // Otherwise, the bytes GenerateDerivedKey produces for Length and Offset
+                    // Otherwise, the bytes GenerateDerivedKey produces for Length and offset
                     // become the wrapped key that the GOST key-encryption key unwraps below.
-                    byte[] existingKeyBytes = tokenToDeriveKey.GenerateDerivedKey(this.keyDerivationAlgorithm, label, this.nonce, (int)this.Length, this.Offset);
+                    byte[] existingKeyBytes = tokenToDeriveKey.GenerateDerivedKey(this.keyDerivationAlgorithm, label, this.nonce, (int)this.Length, offset);
                     // The PRF seed is the nonce written twice back to back. For example, a 16-byte
                     // nonce gives a 32-byte seed holding the nonce at offsets 0 and 16. A null
                     // nonce throws NullReferenceException here.
