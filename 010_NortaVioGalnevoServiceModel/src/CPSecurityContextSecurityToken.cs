@@ -103,9 +103,18 @@ namespace NortaVio.Galnevo.ServiceModel
 
         private void ThrowIfDisposed()
         {
-            // An exception thrown inside the invoked method reaches the caller wrapped in a
-            // TargetInvocationException.
-            ThrowIfDisposedMethod.Invoke(this, new object[] { });
+            // An exception thrown inside the invoked method arrives wrapped in a
+            // TargetInvocationException, so the inner exception is rethrown to the caller.
+            try
+            {
+                ThrowIfDisposedMethod.Invoke(this, new object[] { });
+            }
+            catch (TargetInvocationException e)
+            {
+                if (e.InnerException != null)
+                    throw e.InnerException;
+                throw;
+            }
         }
 
         /// <summary>
