@@ -338,8 +338,8 @@ namespace NortaVio.Galnevo.ServiceModel
                 {
                     // The CSP provider type number follows the suite, as the 2012 branches do with
                     // their own numbers. Non-zero bytes fill the whole server entropy buffer.
-                    new RNGCryptoServiceProvider(new CspParameters(75)).GetNonZeroBytes(
-                        combinedEntropy);
+                    using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider(new CspParameters(75)))
+                        rng.GetNonZeroBytes(combinedEntropy);
                     // The key comes from the client entropy and the server entropy with an empty
                     // label. The same server entropy is sent back to the client below, so the
                     // client can derive the same key.
@@ -349,16 +349,16 @@ namespace NortaVio.Galnevo.ServiceModel
                 }
                 else if (SecurityAlgorithmSuite == Gost2012_256AlgorithmSuite.BasicGost)
                 {
-                    new RNGCryptoServiceProvider(new CspParameters(80)).GetNonZeroBytes(
-                        combinedEntropy);
+                    using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider(new CspParameters(80)))
+                        rng.GetNonZeroBytes(combinedEntropy);
                     using (PrfGost3411_2012_256 prf = new PrfGost3411_2012_256(keyBytes, new byte[0], combinedEntropy))
                         key = prf.DeriveKey();
                     keyDerivationAlgorithm = "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-256";
                 }
                 else if (SecurityAlgorithmSuite == Gost2012_512AlgorithmSuite.BasicGost)
                 {
-                    new RNGCryptoServiceProvider(new CspParameters(81)).GetNonZeroBytes(
-                        combinedEntropy);
+                    using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider(new CspParameters(81)))
+                        rng.GetNonZeroBytes(combinedEntropy);
                     using (PrfGost3411_2012_512 prf = new PrfGost3411_2012_512(keyBytes, new byte[0], combinedEntropy))
                         key = prf.DeriveKey();
                     keyDerivationAlgorithm = "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-512";
