@@ -26,6 +26,7 @@ namespace NortaVio.Galnevo.ServiceModel
         private static Type _originalType;
         private static MethodInfo _securityAlgorithmSuiteMethod;
         private static MethodInfo _standardsManagerMethod;
+        private static readonly object _trustDictionarySync = new object();
 
         #region InitDetours
 
@@ -253,21 +254,24 @@ namespace NortaVio.Galnevo.ServiceModel
             if (SecurityAlgorithmSuite == GostAlgorithmSuite.BasicGost)
             {
                 CPTrustDictionary dict = StandardsManager.TrustDriver.DriverDictionary;
-                Xml old = dict.Psha1ComputedKeyUri;
-                // Temporarily puts the GOST computed-key URI in place of the P-SHA1 one in the
-                // shared trust dictionary. The framework then accepts the computed-key algorithm
-                // the GOST server sends.
-                dict.Psha1ComputedKeyUri = new Xml(old.Dictionary,
-                    "urn:ietf:params:xml:ns:cpxmlsec:algorithms:ck-p-gostr3411", 65535);
-                try
+                lock (_trustDictionarySync)
                 {
-                    result = ExtractTokenOld(response, requestState);
-                }
-                finally
-                {
-                    // Restored in finally so the dictionary returns to its P-SHA1 URI even if
-                    // extraction throws.
-                    dict.Psha1ComputedKeyUri = old;
+                    Xml old = dict.Psha1ComputedKeyUri;
+                    // Temporarily puts the GOST computed-key URI in place of the P-SHA1 one in the
+                    // shared trust dictionary. The framework then accepts the computed-key algorithm
+                    // the GOST server sends.
+                    dict.Psha1ComputedKeyUri = new Xml(old.Dictionary,
+                        "urn:ietf:params:xml:ns:cpxmlsec:algorithms:ck-p-gostr3411", 65535);
+                    try
+                    {
+                        result = ExtractTokenOld(response, requestState);
+                    }
+                    finally
+                    {
+                        // Restored in finally so the dictionary returns to its P-SHA1 URI even if
+                        // extraction throws.
+                        dict.Psha1ComputedKeyUri = old;
+                    }
                 }
                 DetourTraceHelper.CallSuccess();
                 return result;
@@ -275,16 +279,19 @@ namespace NortaVio.Galnevo.ServiceModel
             if (SecurityAlgorithmSuite == Gost2012_256AlgorithmSuite.BasicGost)
             {
                 CPTrustDictionary dict = StandardsManager.TrustDriver.DriverDictionary;
-                Xml old = dict.Psha1ComputedKeyUri;
-                dict.Psha1ComputedKeyUri = new Xml(old.Dictionary,
-                    "urn:ietf:params:xml:ns:cpxmlsec:algorithms:ck-p-gostr3411-2012-256", 65535);
-                try
+                lock (_trustDictionarySync)
                 {
-                    result = ExtractTokenOld(response, requestState);
-                }
-                finally
-                {
-                    dict.Psha1ComputedKeyUri = old;
+                    Xml old = dict.Psha1ComputedKeyUri;
+                    dict.Psha1ComputedKeyUri = new Xml(old.Dictionary,
+                        "urn:ietf:params:xml:ns:cpxmlsec:algorithms:ck-p-gostr3411-2012-256", 65535);
+                    try
+                    {
+                        result = ExtractTokenOld(response, requestState);
+                    }
+                    finally
+                    {
+                        dict.Psha1ComputedKeyUri = old;
+                    }
                 }
                 DetourTraceHelper.CallSuccess();
                 return result;
@@ -292,16 +299,19 @@ namespace NortaVio.Galnevo.ServiceModel
             if (SecurityAlgorithmSuite == Gost2012_512AlgorithmSuite.BasicGost)
             {
                 CPTrustDictionary dict = StandardsManager.TrustDriver.DriverDictionary;
-                Xml old = dict.Psha1ComputedKeyUri;
-                dict.Psha1ComputedKeyUri = new Xml(old.Dictionary,
-                    "urn:ietf:params:xml:ns:cpxmlsec:algorithms:ck-p-gostr3411-2012-512", 65535);
-                try
+                lock (_trustDictionarySync)
                 {
-                    result = ExtractTokenOld(response, requestState);
-                }
-                finally
-                {
-                    dict.Psha1ComputedKeyUri = old;
+                    Xml old = dict.Psha1ComputedKeyUri;
+                    dict.Psha1ComputedKeyUri = new Xml(old.Dictionary,
+                        "urn:ietf:params:xml:ns:cpxmlsec:algorithms:ck-p-gostr3411-2012-512", 65535);
+                    try
+                    {
+                        result = ExtractTokenOld(response, requestState);
+                    }
+                    finally
+                    {
+                        dict.Psha1ComputedKeyUri = old;
+                    }
                 }
                 DetourTraceHelper.CallSuccess();
                 return result;
@@ -309,7 +319,10 @@ namespace NortaVio.Galnevo.ServiceModel
 
             // обычная версия функции
             DetourTraceHelper.CallIgnore();
-            result = ExtractTokenOld(response, requestState);
+            lock (_trustDictionarySync)
+            {
+                result = ExtractTokenOld(response, requestState);
+            }
             DetourTraceHelper.CallSuccess();
             return result;
         }
