@@ -85,7 +85,7 @@ namespace NortaVio.Galnevo.ServiceModel {
                     return _docField;
                 } else {
                     lock(InternalSyncObject) {
-                        _docField = OriginalType.GetField("doc");
+                        _docField = OriginalType.GetField("doc", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
 
                         if (null == _docField) {
                             throw new System.Security.Cryptography.CryptographicException(
