@@ -553,39 +553,45 @@ namespace NortaVio.Galnevo.ServiceModel
                 return;
             }
             CPTrustDictionary d = DriverDictionary;
-            // Kept so the shared dictionary entry can be restored after writing. The dictionary
-            // belongs to the runtime driver, so the swapped URI must not outlive this call.
-            XmlDictionaryString srcCkP = d.Psha1ComputedKeyUri;
-            // Only the first key of the token is looked at to decide which URI to write.
-            CPInMemorySymmetricSecurityKey cpinmem =
-                cprstr.RequestedSecurityToken.SecurityKeys[0] as CPInMemorySymmetricSecurityKey;
-            switch (cpinmem.HashAlgorithm)
-            {
-                case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr3411":
-                    // 0xFFFF is passed as the dictionary key for the substituted string.
-                    d.Psha1ComputedKeyUri = new XmlDictionaryString(srcCkP.Dictionary, "urn:ietf:params:xml:ns:cpxmlsec:algorithms:ck-p-gostr3411", 0xFFFF);
-                    break;
-                case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-256":
-                    d.Psha1ComputedKeyUri = new XmlDictionaryString(srcCkP.Dictionary, "urn:ietf:params:xml:ns:cpxmlsec:algorithms:ck-p-gostr3411-2012-256", 0xFFFF);
-                    break;
-                case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-512":
-                    d.Psha1ComputedKeyUri = new XmlDictionaryString(srcCkP.Dictionary, "urn:ietf:params:xml:ns:cpxmlsec:algorithms:ck-p-gostr3411-2012-512", 0xFFFF);
-                    break;
-                // Any unrecognised hash algorithm is advertised as the original GOST R 34.11
-                // computed-key URI.
-                default:
-                    d.Psha1ComputedKeyUri = new XmlDictionaryString(srcCkP.Dictionary, "urn:ietf:params:xml:ns:cpxmlsec:algorithms:ck-p-gostr3411", 0xFFFF);
-                    break;
-            }
+            XmlDictionaryString srcCkP = null;
+            bool lockTaken = false;
             // The substituted URI is restored even if writing throws. Otherwise later responses
             // from the same driver would carry the wrong URI.
             try
             {
+                Monitor.Enter(_writeSyncObject, ref lockTaken);
+                // Kept so the shared dictionary entry can be restored after writing. The dictionary
+                // belongs to the runtime driver, so the swapped URI must not outlive this call.
+                srcCkP = d.Psha1ComputedKeyUri;
+                // Only the first key of the token is looked at to decide which URI to write.
+                CPInMemorySymmetricSecurityKey cpinmem =
+                    cprstr.RequestedSecurityToken.SecurityKeys[0] as CPInMemorySymmetricSecurityKey;
+                switch (cpinmem.HashAlgorithm)
+                {
+                    case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr3411":
+                        // 0xFFFF is passed as the dictionary key for the substituted string.
+                        d.Psha1ComputedKeyUri = new XmlDictionaryString(srcCkP.Dictionary, "urn:ietf:params:xml:ns:cpxmlsec:algorithms:ck-p-gostr3411", 0xFFFF);
+                        break;
+                    case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-256":
+                        d.Psha1ComputedKeyUri = new XmlDictionaryString(srcCkP.Dictionary, "urn:ietf:params:xml:ns:cpxmlsec:algorithms:ck-p-gostr3411-2012-256", 0xFFFF);
+                        break;
+                    case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-512":
+                        d.Psha1ComputedKeyUri = new XmlDictionaryString(srcCkP.Dictionary, "urn:ietf:params:xml:ns:cpxmlsec:algorithms:ck-p-gostr3411-2012-512", 0xFFFF);
+                        break;
+                    // Any unrecognised hash algorithm is advertised as the original GOST R 34.11
+                    // computed-key URI.
+                    default:
+                        d.Psha1ComputedKeyUri = new XmlDictionaryString(srcCkP.Dictionary, "urn:ietf:params:xml:ns:cpxmlsec:algorithms:ck-p-gostr3411", 0xFFFF);
+                        break;
+                }
                 WriteRequestSecurityTokenResponseOld(rstr, xmlWriter);
             }
             finally
             {
-                d.Psha1ComputedKeyUri = srcCkP;
+                if (srcCkP != null)
+                    d.Psha1ComputedKeyUri = srcCkP;
+                if (lockTaken)
+                    Monitor.Exit(_writeSyncObject);
             }
             DetourTraceHelper.CallSuccess();
         }
@@ -877,6 +883,7 @@ namespace NortaVio.Galnevo.ServiceModel
 
         private object standardsManager;
         private static object _internalSyncObject;
+        private static readonly object _writeSyncObject = new object();
         private static Type _originalType;
         private static MethodInfo _srcWriteRequestSecurityTokenResponseMethod;
         private static MethodInfo _dstWriteRequestSecurityTokenResponseMethod;
