@@ -494,6 +494,7 @@ namespace NortaVio.Galnevo.ServiceModel
                     // 
                     // в 3.5 аргумент SecureConversationVersion
                     // 
+                    usingFramework3 = false;
                     try
                     {
                         // If the version type is absent, the null array element makes GetMethod
@@ -524,8 +525,8 @@ namespace NortaVio.Galnevo.ServiceModel
 						null,
 						new Type[] { typeof(SecurityToken) },
 						null);
-                        // Set only when the two-argument lookup failed. usingFramework3 then stays
-                        // as earlier lookups left it whenever the two-argument overload exists.
+                        // Set only when the two-argument lookup failed. usingFramework3 stays
+                        // false whenever the two-argument overload exists.
                         usingFramework3 = true;
                     }
 
