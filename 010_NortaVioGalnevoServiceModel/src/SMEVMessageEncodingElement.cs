@@ -41,9 +41,9 @@ namespace NortaVio.Galnevo.ServiceModel {
             SMEVMessageEncodingBindingElement binding = 
                 (SMEVMessageEncodingBindingElement)bindingElement;
 
-            MessageVersion = binding.MessageVersion;
-            Recipient = binding.RecipientActor;
-            Sender = binding.SenderActor;
+            binding.MessageVersion = MessageVersion;
+            binding.RecipientActor = Recipient;
+            binding.SenderActor = Sender;
         }
         #endregion 
 
