@@ -375,8 +375,8 @@ namespace NortaVio.Galnevo.Infocard
                     // This placeholder only fills the proof-token slot in the returned token;
                     // CPRemoteTokenFactory works from the stored entropies.
                     byte[] stubKey = new byte[clientEntropyForSymmetric.Length];
-                    RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
-                    rng.GetNonZeroBytes(stubKey);
+                    using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
+                        rng.GetNonZeroBytes(stubKey);
                     response.ProofToken = new BinarySecretSecurityToken(stubKey);
                 }
             }
@@ -485,8 +485,8 @@ namespace NortaVio.Galnevo.Infocard
                     CPRemoteTokenFactory.ClientEntropy = clientEntropyForSymmetric;
                     CPRemoteTokenFactory.ServerEntropy = serverEntropySecurityToken.GetKeyBytes();
                     byte[] stubKey = new byte[clientEntropyForSymmetric.Length];
-                    RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
-                    rng.GetNonZeroBytes(stubKey);
+                    using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
+                        rng.GetNonZeroBytes(stubKey);
                     response.ProofToken = new BinarySecretSecurityToken(stubKey);
                 }
             }
