@@ -535,7 +535,8 @@ namespace NortaVio.Galnevo.Infocard
             // default length (256 bits, so 32 bytes), and m_alg is replaced right after, so the
             // original never sees the marked key.
             byte[] localKey = new byte[(SecurityAlgorithmSuite.Basic256.DefaultSymmetricKeyLength / 8)];
-            new RNGCryptoServiceProvider().GetNonZeroBytes(localKey);
+            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
+                rng.GetNonZeroBytes(localKey);
             ctorOld(process, expiration, identity, localKey);
             // The replacement must come after ctorOld, because the original constructor writes
             // m_alg itself.
