@@ -148,6 +148,9 @@ namespace NortaVio.Galnevo.IdentityModel
             // BlockSize is in bits; for a 64-bit block this gives 8 bytes.
             int gostBlockSize = gost.BlockSize / 8;
 
+            if (count < gostBlockSize)
+                throw new System.Exception("DecryptionFailed in CPEncryptedDataElement: cipher text is shorter than the IV.");
+
             byte[] iv = new byte[gostBlockSize];
             Buffer.BlockCopy(cipherText, offset, iv, 0, iv.Length);
 
@@ -161,9 +164,7 @@ namespace NortaVio.Galnevo.IdentityModel
             {
                 using (ICryptoTransform transform = gost.CreateDecryptor())
                 {
-                    // The length check above does not ensure count is at least one block; a
-                    // shorter input fails in BlockCopy with an ArgumentException that the catch
-                    // below does not intercept.
+                    // The length checks above ensure count covers at least the IV block.
                     result = transform.TransformFinalBlock(cipherText, offset + iv.Length, count - iv.Length);
                 }
             }
