@@ -170,7 +170,8 @@ namespace NortaVio.Galnevo.IdentityModel {
                     // The key is derived by the GOST 34.11 PRF from source entropy, an empty label
                     // and fresh target entropy. The random bytes must be drawn before the PRF is
                     // built, because the PRF reads them.
-                    new RNGCryptoServiceProvider(new CspParameters(75)).GetNonZeroBytes(_targetEntropy);
+                    using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider(new CspParameters(75)))
+                        rng.GetNonZeroBytes(_targetEntropy);
                     using (PrfGost3411 prfGost = new PrfGost3411(sourceEntropy, new byte[0], _targetEntropy))
                         _key = prfGost.DeriveKey();
                     break;
@@ -179,7 +180,8 @@ namespace NortaVio.Galnevo.IdentityModel {
                 case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256":
                     // This is the same scheme with the GOST R 34.11-2012 256-bit PRF, matched to a
                     // 2012-256 transport key.
-                    new RNGCryptoServiceProvider(new CspParameters(80)).GetNonZeroBytes(_targetEntropy);
+                    using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider(new CspParameters(80)))
+                        rng.GetNonZeroBytes(_targetEntropy);
                     using (PrfGost3411_2012_256 prfGost = new PrfGost3411_2012_256(sourceEntropy, new byte[0], _targetEntropy))
                         _key = prfGost.DeriveKey();
                     break;
@@ -188,7 +190,8 @@ namespace NortaVio.Galnevo.IdentityModel {
                 case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-512":
                     // This is the same scheme with the GOST R 34.11-2012 512-bit PRF, matched to a
                     // 2012-512 transport key.
-                    new RNGCryptoServiceProvider(new CspParameters(81)).GetNonZeroBytes(_targetEntropy);
+                    using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider(new CspParameters(81)))
+                        rng.GetNonZeroBytes(_targetEntropy);
                     using (PrfGost3411_2012_512 prfGost = new PrfGost3411_2012_512(sourceEntropy, new byte[0], _targetEntropy))
                         _key = prfGost.DeriveKey();
                     break;
