@@ -89,10 +89,13 @@ namespace NortaVio.Galnevo.IdentityModel
                     _srcConstructor =
                         OriginalType
                         .GetConstructor(
+                            BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance,
+                            null,
                             new Type[]
                                 {
-                                    typeof(X509Certificate2)
-                                });
+                                    typeof(X509SecurityToken)
+                                },
+                            null);
                     if (_srcConstructor == null)
                     {
                         throw new InvalidOperationException("Cannot find specific constructor (srcConstructor)");
