@@ -130,8 +130,8 @@ namespace NortaVio.Galnevo.IdentityModel
         [SecuritySafeCritical]
         internal CPX509SigningCredentials(X509SecurityToken token, SecurityKeyIdentifier ski, string signatureAlgorithm, string digestAlgorithm)
             : base(token.SecurityKeys[0],
-            GetSignatureAlgorithm(token.Certificate),
-            GetDigestAlgorithm(token.Certificate),
+            GetSignatureAlgorithm(token.Certificate) ?? signatureAlgorithm,
+            GetDigestAlgorithm(token.Certificate) ?? digestAlgorithm,
             ski)
         { // отловим отсутствие закрытого ключа
             DetourTraceHelper.Call();
@@ -177,8 +177,8 @@ namespace NortaVio.Galnevo.IdentityModel
             {
                 return "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102012-gostr34112012-512";
             }
-            // Every non-GOST certificate is treated as RSA with SHA-256.
-            return "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
+            // Non-GOST certificates keep the algorithms chosen by the caller.
+            return null;
         }
 
         static private string GetDigestAlgorithm(X509Certificate2 cert)
@@ -195,7 +195,7 @@ namespace NortaVio.Galnevo.IdentityModel
             {
                 return "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-512";
             }
-            return "http://www.w3.org/2001/04/xmlenc#sha256";
+            return null;
         }
     }
 }
