@@ -549,8 +549,8 @@ namespace NortaVio.Galnevo.IdentityModel
                     request.EncryptionAlgorithm == "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256" ||
                     request.EncryptionAlgorithm == "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-512")
                 {
-                    // An encryption algorithm in the secondary parameters also has to be AES-256
-                    // or a GOST transport algorithm. Otherwise the method returns without
+                    // An encryption algorithm in the secondary parameters also has to be AES-256,
+                    // GOST 28147 or a GOST transport algorithm. Otherwise the method returns without
                     // encryption and skips the success trace.
                     if ((request.SecondaryParameters != null) &&
                         (request.SecondaryParameters.EncryptionAlgorithm != null))
@@ -558,6 +558,7 @@ namespace NortaVio.Galnevo.IdentityModel
                         ////Если алгоритм шифрования не совпадает с алгоритмом шифрования ГОСТ - пропуск обработки ГОСТ
                         if ((request.SecondaryParameters.EncryptionAlgorithm != SecurityAlgorithms.Aes256Encryption) &&
                             (request.SecondaryParameters.EncryptionAlgorithm != "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2001") &&
+                            (request.SecondaryParameters.EncryptionAlgorithm != "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gost28147") &&
                             (request.SecondaryParameters.EncryptionAlgorithm != "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256") &&
                             (request.SecondaryParameters.EncryptionAlgorithm != "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-512"))
                         {
