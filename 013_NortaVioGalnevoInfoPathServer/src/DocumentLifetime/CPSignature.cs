@@ -491,47 +491,51 @@ namespace NortaVio.Galnevo.InfoPath.Server.DocumentLifetime
                 csp.Flags = CspProviderFlags.UseMachineKeyStore;
                 Gost3410CryptoServiceProvider cspForSign =
                     new Gost3410CryptoServiceProvider(csp);
+                try
+                {
+                    newSignedXml.SigningKey = cspForSign;
 
-                newSignedXml.SigningKey = cspForSign;
+                    KeyInfo keyInfo = new KeyInfo();
+                    // An empty X509Data clause only reserves the KeyInfo element; no certificate is
+                    // added here.
+                    keyInfo.AddClause(new KeyInfoX509Data());
+                    newSignedXml.KeyInfo = keyInfo;
 
-                KeyInfo keyInfo = new KeyInfo();
-                // An empty X509Data clause only reserves the KeyInfo element; no certificate is
-                // added here.
-                keyInfo.AddClause(new KeyInfoX509Data());
-                newSignedXml.KeyInfo = keyInfo;
+                    dataDefinition = DataDefinition;
+                    // The Id format is MySignature_<name>_<counter>, with the counter padded to three
+                    // digits, for example countId 7 gives MySignature_Form_007 when the name is Form.
+                    // It must stay consistent with the Id patterns in CPSignatureStrings.
+                    newSignedXml.Signature.Id =
+                        "MySignature_" +
+                            CPSignedDataDefinition.NameGet(dataDefinition) +
+                            "_" + string.Format(CultureInfo.InvariantCulture, "{0:d3}", countId);
 
-                dataDefinition = DataDefinition;
-                // The Id format is MySignature_<name>_<counter>, with the counter padded to three
-                // digits, for example countId 7 gives MySignature_Form_007 when the name is Form.
-                // It must stay consistent with the Id patterns in CPSignatureStrings.
-                newSignedXml.Signature.Id =
-                    "MySignature_" +
-                        CPSignedDataDefinition.NameGet(dataDefinition) +
-                        "_" + string.Format(CultureInfo.InvariantCulture, "{0:d3}", countId);
+                    newSignedXml.ComputeSignature();
 
-                newSignedXml.ComputeSignature();
+                    var val = CPSignatureHashHelper.CreateSignatureHashHelper();
+                    // The returned bytes are the value PreSign gives back to its caller, and they are
+                    // computed from the signed document before SignatureValue is cleared below.
+                    byte[] v = CPSignatureHashHelper.CallComputeHash(val, xmlDocument, newSignedXml);
+                    XmlElement signXml = newSignedXml.GetXml();
 
-                var val = CPSignatureHashHelper.CreateSignatureHashHelper();
-                // The returned bytes are the value PreSign gives back to its caller, and they are
-                // computed from the signed document before SignatureValue is cleared below.
-                byte[] v = CPSignatureHashHelper.CallComputeHash(val, xmlDocument, newSignedXml);
-                XmlElement signXml = newSignedXml.GetXml();
+                    XmlNode node = xmlDocument.ImportNode(signXml, true);
+                    // The placeholder template is swapped for the computed signature, which keeps the
+                    // position; [last()] in the next step depends on that.
+                    signatureContainer.ReplaceChild(node, signatureContainer.LastChild);
+                    // The signature value is left empty in the document written back to the server;
+                    // only the returned hash goes out from here.
+                    signatureContainer.SelectSingleNode("(sig:Signature/sig:SignatureValue)[last()]", nsmgr).InnerText = string.Empty;
 
-                XmlNode node = xmlDocument.ImportNode(signXml, true);
-                // The placeholder template is swapped for the computed signature, which keeps the
-                // position; [last()] in the next step depends on that.
-                signatureContainer.ReplaceChild(node, signatureContainer.LastChild);
-                // The signature value is left empty in the document written back to the server;
-                // only the returned hash goes out from here.
-                signatureContainer.SelectSingleNode("(sig:Signature/sig:SignatureValue)[last()]", nsmgr).InnerText = string.Empty;
+                    SetMainDocumentFromSignature(xmlDocument);
 
-                SetMainDocumentFromSignature(xmlDocument);
-
-                // Releases the provider's key handle; an exception thrown earlier skips this.
-                cspForSign.Clear();
-
-                DetourTraceHelper.CallSuccess();
-                return v;
+                    DetourTraceHelper.CallSuccess();
+                    return v;
+                }
+                finally
+                {
+                    // Releases the provider's key handle, also when an exception is thrown earlier.
+                    cspForSign.Clear();
+                }
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
