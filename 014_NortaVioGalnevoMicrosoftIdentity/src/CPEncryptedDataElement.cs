@@ -202,9 +202,9 @@ namespace NortaVio.Galnevo.MicrosoftIdentityModel
             }
             catch (CryptographicException e)
             {
-                // CryptographicException is rewrapped as a plain Exception, and the original stack
-                // trace is not kept.
-                throw new Exception("DecryptionFailed in CPEncryptedDataElement: " + e.Message.ToString());
+                // CryptographicException is rewrapped as a CryptographicException, and the original
+                // exception is kept as the inner exception.
+                throw new CryptographicException("DecryptionFailed in CPEncryptedDataElement: " + e.Message.ToString(), e);
             }
 
             DetourTraceHelper.CallSuccess();
