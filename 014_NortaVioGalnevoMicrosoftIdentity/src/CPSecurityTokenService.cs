@@ -143,12 +143,13 @@ namespace NortaVio.Galnevo.MicrosoftIdentityModel
                     || request.EncryptionAlgorithm == "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256"
                     || request.EncryptionAlgorithm == "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-512")
                 {
-                    // A secondary-parameter algorithm that is present but is not AES-256 or GOST
+                    // A secondary-parameter algorithm that is present but is not AES-256, GOST 28147 or GOST
                     // transport also yields an unencrypted token. It is returned early, before the
                     // CallSuccess trace.
                     if ((request.SecondaryParameters != null && request.SecondaryParameters.EncryptionAlgorithm != null) &&
                         (!(request.SecondaryParameters.EncryptionAlgorithm == "http://www.w3.org/2001/04/xmlenc#aes256-cbc" ||
                         request.SecondaryParameters.EncryptionAlgorithm == "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2001" ||
+                        request.SecondaryParameters.EncryptionAlgorithm == "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gost28147" ||
                         request.SecondaryParameters.EncryptionAlgorithm == "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256" ||
                         request.SecondaryParameters.EncryptionAlgorithm == "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-512")))
                     // Our policy dictates that the key wrapping algorithm must be AES or GOST if specified 
