@@ -152,9 +152,11 @@ namespace NortaVio.Galnevo.MicrosoftIdentityModel
             // The target entropy has the same length as the key: keySizeInBits / 8 bytes, so 256
             // bits gives 32 bytes.
             _targetEntropy = new byte[keySizeInBits / 8];
-            System.Security.Cryptography.RNGCryptoServiceProvider rng = new System.Security.Cryptography.RNGCryptoServiceProvider(new System.Security.Cryptography.CspParameters(75));
-            // Non-zero bytes are used because wrapping fails when the entropy contains zero bytes.
-            rng.GetNonZeroBytes(_targetEntropy);
+            using (System.Security.Cryptography.RNGCryptoServiceProvider rng = new System.Security.Cryptography.RNGCryptoServiceProvider(new System.Security.Cryptography.CspParameters(75)))
+            {
+                // Non-zero bytes are used because wrapping fails when the entropy contains zero bytes.
+                rng.GetNonZeroBytes(_targetEntropy);
+            }
 
             // The key is derived from the source entropy plus the fresh target entropy; the client
             // runs the same derivation in CPWSTrustChannel.ComputeProofKey.
