@@ -15,8 +15,9 @@ namespace NortaVio.Galnevo.MicrosoftIdentityModel
     using System.Reflection;
 
     /// <summary>
-    /// Redirects the X509EncryptingCredentials(X509Certificate2) constructor, so that
-    /// certificate-based encryption credentials go through this class.
+    /// Redirects the X509EncryptingCredentials(X509SecurityToken) constructor, which the
+    /// X509Certificate2 one calls, so that certificate-based encryption credentials go through
+    /// this class.
     /// </summary>
     internal class CPX509EncryptingCredentials : EncryptingCredentials
     {
@@ -124,8 +125,9 @@ namespace NortaVio.Galnevo.MicrosoftIdentityModel
                 if (_srcConstructor != null) return _srcConstructor;
                 lock (InternalSyncObject)
                 {
-                    // Only the public constructor that takes a single X509Certificate2 is matched.
-                    _srcConstructor = OriginalType.GetConstructor(new System.Type[] { typeof(X509Certificate2) });
+                    // The constructor taking an X509SecurityToken, which the detour replaces.
+                    _srcConstructor = OriginalType.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance,
+                        null, new System.Type[] { typeof(X509SecurityToken) }, null);
                     if (_srcConstructor == null)
                         throw new System.InvalidOperationException("Cannot find specific constructor (srcConstructor)");
                     System.Threading.Thread.MemoryBarrier();
