@@ -69,12 +69,13 @@ namespace NortaVio.Galnevo
         public SymmetricAlgorithm DecryptKeyExchange(GostKeyTransport transport)
         {
             // Устанавливаем ключ согласования
-            GostSharedSecretAlgorithm secretKey = gostKey_.CreateAgree(transport.TransportParameters);
-
-            // Расшифровываем сессионный ключ.
-            return secretKey.Unwrap(
-                transport.SessionEncryptedKey.GetXmlWrappedKey(),
-                GostKeyWrapMethod.NortaVioKeyWrap);
+            using (GostSharedSecretAlgorithm secretKey = gostKey_.CreateAgree(transport.TransportParameters))
+            {
+                // Расшифровываем сессионный ключ.
+                return secretKey.Unwrap(
+                    transport.SessionEncryptedKey.GetXmlWrappedKey(),
+                    GostKeyWrapMethod.NortaVioKeyWrap);
+            }
         }
 
         public SymmetricAlgorithm DecryptKeyExchangeData(byte[] data)
