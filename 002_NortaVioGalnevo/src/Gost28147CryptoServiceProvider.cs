@@ -64,7 +64,8 @@ namespace NortaVio.Galnevo
                 if (value.Length * 8 != DefKeySize)
                     throw new CryptographicException(Resources.Cryptography_InvalidKeySize);
                 SafeKeyHandleCP key = SafeKeyHandleCP.InvalidHandle;
-                COMCryptography.ImportBulkSessionKey(ProviderHandle, value, CspProviderFlags.NoFlags, ref key, new RNGCryptoServiceProvider());
+                using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
+                    COMCryptography.ImportBulkSessionKey(ProviderHandle, value, CspProviderFlags.NoFlags, ref key, rng);
                 SetKey(key);
             }
         }

@@ -22,13 +22,15 @@ namespace NortaVio.Galnevo.Infocard
         public override void GenerateKey()
         {
             KeyValue = new byte[KeySizeValue / 8];
-            new RNGCryptoServiceProvider().GetBytes(KeyValue);
+            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
+                rng.GetBytes(KeyValue);
         }
 
         public override void GenerateIV()
         {
             IVValue = new byte[BlockSizeValue / 8];
-            new RNGCryptoServiceProvider().GetBytes(IVValue);
+            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
+                rng.GetBytes(IVValue);
         }
     }
 }
