@@ -26,7 +26,6 @@ namespace NortaVio.Galnevo.ServiceModel
         private static Type _originalType;
         private static MethodInfo _securityAlgorithmSuiteMethod;
         private static MethodInfo _standardsManagerMethod;
-        private static readonly object _trustDictionarySync = new object();
 
         #region InitDetours
 
@@ -254,7 +253,7 @@ namespace NortaVio.Galnevo.ServiceModel
             if (SecurityAlgorithmSuite == GostAlgorithmSuite.BasicGost)
             {
                 CPTrustDictionary dict = StandardsManager.TrustDriver.DriverDictionary;
-                lock (_trustDictionarySync)
+                lock (CPTrustDictionary.ComputedKeyUriSync)
                 {
                     Xml old = dict.Psha1ComputedKeyUri;
                     // Temporarily puts the GOST computed-key URI in place of the P-SHA1 one in the
@@ -279,7 +278,7 @@ namespace NortaVio.Galnevo.ServiceModel
             if (SecurityAlgorithmSuite == Gost2012_256AlgorithmSuite.BasicGost)
             {
                 CPTrustDictionary dict = StandardsManager.TrustDriver.DriverDictionary;
-                lock (_trustDictionarySync)
+                lock (CPTrustDictionary.ComputedKeyUriSync)
                 {
                     Xml old = dict.Psha1ComputedKeyUri;
                     dict.Psha1ComputedKeyUri = new Xml(old.Dictionary,
@@ -299,7 +298,7 @@ namespace NortaVio.Galnevo.ServiceModel
             if (SecurityAlgorithmSuite == Gost2012_512AlgorithmSuite.BasicGost)
             {
                 CPTrustDictionary dict = StandardsManager.TrustDriver.DriverDictionary;
-                lock (_trustDictionarySync)
+                lock (CPTrustDictionary.ComputedKeyUriSync)
                 {
                     Xml old = dict.Psha1ComputedKeyUri;
                     dict.Psha1ComputedKeyUri = new Xml(old.Dictionary,
@@ -319,7 +318,7 @@ namespace NortaVio.Galnevo.ServiceModel
 
             // обычная версия функции
             DetourTraceHelper.CallIgnore();
-            lock (_trustDictionarySync)
+            lock (CPTrustDictionary.ComputedKeyUriSync)
             {
                 result = ExtractTokenOld(response, requestState);
             }

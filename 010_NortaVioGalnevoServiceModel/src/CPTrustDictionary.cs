@@ -13,6 +13,11 @@ namespace NortaVio.Galnevo.ServiceModel
     {
         private readonly object _this;
 
+        /// <summary>
+        /// Held by a caller from the change of Psha1ComputedKeyUri until the old value is back.
+        /// </summary>
+        internal static readonly object ComputedKeyUriSync = new object();
+
         public CPTrustDictionary(object trustDictionary)
         {
             _this = trustDictionary;

@@ -559,7 +559,7 @@ namespace NortaVio.Galnevo.ServiceModel
             // from the same driver would carry the wrong URI.
             try
             {
-                Monitor.Enter(_writeSyncObject, ref lockTaken);
+                Monitor.Enter(CPTrustDictionary.ComputedKeyUriSync, ref lockTaken);
                 // Kept so the shared dictionary entry can be restored after writing. The dictionary
                 // belongs to the runtime driver, so the swapped URI must not outlive this call.
                 srcCkP = d.Psha1ComputedKeyUri;
@@ -591,7 +591,7 @@ namespace NortaVio.Galnevo.ServiceModel
                 if (srcCkP != null)
                     d.Psha1ComputedKeyUri = srcCkP;
                 if (lockTaken)
-                    Monitor.Exit(_writeSyncObject);
+                    Monitor.Exit(CPTrustDictionary.ComputedKeyUriSync);
             }
             DetourTraceHelper.CallSuccess();
         }
@@ -883,7 +883,6 @@ namespace NortaVio.Galnevo.ServiceModel
 
         private object standardsManager;
         private static object _internalSyncObject;
-        private static readonly object _writeSyncObject = new object();
         private static Type _originalType;
         private static MethodInfo _srcWriteRequestSecurityTokenResponseMethod;
         private static MethodInfo _dstWriteRequestSecurityTokenResponseMethod;
