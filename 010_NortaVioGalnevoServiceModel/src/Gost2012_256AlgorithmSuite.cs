@@ -409,7 +409,7 @@ namespace NortaVio.Galnevo.ServiceModel
 
 		/// <summary>
 		/// Unlike the algorithm getters, this one tries the two-parameter signature first and the
-		/// one-parameter signature second. It sets usingFramework3 to true only when the second
+		/// one-parameter signature second. It clears usingFramework3 and sets it only when the second
 		/// lookup succeeds.
 		/// </summary>
 		private static MethodInfo SrcGetSignatureKeyDerivationLength
@@ -422,6 +422,7 @@ namespace NortaVio.Galnevo.ServiceModel
 				try
 				{
 					Monitor.Enter(InternalSyncObject, ref take);
+					usingFramework3 = false;
 
 					// The catch covers a null SecureConversationVersion type in the array. In that
 					// case the lookup falls through to the one-parameter form.

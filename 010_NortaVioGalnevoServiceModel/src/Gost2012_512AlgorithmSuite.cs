@@ -484,6 +484,7 @@ namespace NortaVio.Galnevo.ServiceModel
                 }
                 lock (InternalSyncObject)
                 {
+                    usingFramework3 = false;
                     // .NET Framework 4.0
                     try
                     {
@@ -505,8 +506,7 @@ namespace NortaVio.Galnevo.ServiceModel
                     if (_srcGetSignatureKeyDerivationLength == null)
                     {
                         // usingFramework3 is set only when the fallback one-argument overload is
-                        // found. If the first lookup succeeds, the flag keeps whatever value an
-                        // earlier Src getter left in it.
+                        // found. If the first lookup succeeds, the flag stays false.
                         _srcGetSignatureKeyDerivationLength = OriginalType.GetMethod(
                             "GetSignatureKeyDerivationLength",
                             BindingFlags.Instance | BindingFlags.NonPublic,
