@@ -149,7 +149,7 @@ namespace NortaVio.Galnevo.IdentityModel
             int gostBlockSize = gost.BlockSize / 8;
 
             if (count < gostBlockSize)
-                throw new System.Exception("DecryptionFailed in CPEncryptedDataElement: cipher text is shorter than the IV.");
+                throw new CryptographicException("DecryptionFailed in CPEncryptedDataElement: cipher text is shorter than the IV.");
 
             byte[] iv = new byte[gostBlockSize];
             Buffer.BlockCopy(cipherText, offset, iv, 0, iv.Length);
@@ -170,9 +170,9 @@ namespace NortaVio.Galnevo.IdentityModel
             }
             catch (CryptographicException ce)
             {
-                // Only CryptographicException is rewrapped here; the original exception's type and
-                // stack are lost and only its message is kept.
-                throw new System.Exception("DecryptionFailed in CPEncryptedDataElement: " + ce.Message.ToString());
+                // Only CryptographicException is rewrapped here, as a CryptographicException that
+                // keeps the original as its inner exception.
+                throw new CryptographicException("DecryptionFailed in CPEncryptedDataElement: " + ce.Message.ToString(), ce);
             }
 
             DetourTraceHelper.CallSuccess();

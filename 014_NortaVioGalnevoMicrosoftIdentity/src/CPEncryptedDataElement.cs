@@ -185,6 +185,8 @@ namespace NortaVio.Galnevo.MicrosoftIdentityModel
             // The input is IV followed by cipher text. For example, with a 64-bit BlockSize the IV
             // takes 8 bytes, so count 40 decrypts 32 bytes starting at offset + 8.
             int ivSize = gostAlg.BlockSize / 8;
+            if (count < ivSize)
+                throw new CryptographicException("DecryptionFailed in CPEncryptedDataElement: cipher text is shorter than the IV.");
             byte[] iv = new byte[ivSize];
             Buffer.BlockCopy(cipherText, offset, iv, 0, iv.Length);
 
