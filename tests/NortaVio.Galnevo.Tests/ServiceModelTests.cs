@@ -149,6 +149,11 @@ namespace NortaVio.Galnevo.Tests
             Assert.Equal("Soap11WSAddressingNone", converter.ConvertTo(MessageVersion.Soap11, typeof(string)));
             Assert.Throws<ArgumentOutOfRangeException>(() => converter.ConvertFrom("Soap13"));
             Assert.Throws<InvalidCastException>(() => element.ApplyConfiguration(new TextMessageEncodingBindingElement()));
+            // The configured values go into the binding element.
+            var binding = new SMEVMessageEncodingBindingElement();
+            new SMEVMessageEncodingElement { Sender = RecipientActor, MessageVersion = MessageVersion.Soap12WSAddressing10 }.ApplyConfiguration(binding);
+            Assert.Equal(RecipientActor, binding.SenderActor);
+            Assert.Same(MessageVersion.Soap12WSAddressing10, binding.MessageVersion);
         }
 
         [Fact]

@@ -49,7 +49,9 @@ namespace NortaVio.Galnevo.Tests
             var relyingParty = new X509EncryptingCredentials(certificate);
             Assert.Equal(Cp + "transport-gost2001", relyingParty.Algorithm);
             var sts = new Sts(relyingParty);
-            var request = new RequestSecurityToken { KeySizeInBits = 256, Entropy = new Entropy(Client, null) };
+            // The secondary parameters may name the token's cipher.
+            var request = new RequestSecurityToken { KeySizeInBits = 256, Entropy = new Entropy(Client, null),
+                SecondaryParameters = new RequestSecurityToken { EncryptionAlgorithm = Cp + "gost28147" } };
             RequestSecurityTokenResponse response = sts.Issue(null, request);
             EncryptingCredentials tokenKey = sts.Descriptor.EncryptingCredentials;
             Assert.Equal(Cp + "gost28147", tokenKey.Algorithm);
@@ -109,6 +111,10 @@ namespace NortaVio.Galnevo.Tests
                 Assert.Equal("<user>user</user>", Encoding.UTF8.GetString(plainText));
             }
             Assert.Throws<ArgumentException>(() => handler.WriteToken(XmlWriter.Create(new StringWriter()), token));
+            // A GOST cipher text cut inside the IV or inside a block is a decryption error.
+            SymmetricAlgorithm gost = keys[0].Item2.GetSymmetricAlgorithm(Cp + "gost28147");
+            Assert.Throws<CryptographicException>(() => EncryptedDataElement.ExtractIVAndDecrypt(gost, new byte[4], 0, 4));
+            Assert.Throws<CryptographicException>(() => EncryptedDataElement.ExtractIVAndDecrypt(gost, new byte[13], 0, 13));
         }
 
         [Fact]
