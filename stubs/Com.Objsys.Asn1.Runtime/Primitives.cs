@@ -1,4 +1,4 @@
-// Stand-in for the ASN.1 runtime (not the commercial one): the primitive types 001 uses, each
+// Stand-in for the ASN.1 runtime (not the commercial one): the primitive types NortaVio.Asn1 uses, each
 // encoded and decoded by the X.690 rules for its universal tag (primitive form, DER where DER asks more).
 using System;
 using System.Collections;

@@ -1,4 +1,4 @@
-// Stand-in for the ASN.1 runtime (not the commercial one): the character string and time types 001
+// Stand-in for the ASN.1 runtime (not the commercial one): the character string and time types NortaVio.Asn1
 // uses, each kept as a .NET string and encoded in primitive form.
 using System.Text;
 

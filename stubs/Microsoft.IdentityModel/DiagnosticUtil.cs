@@ -1,4 +1,4 @@
-// Stand-in for WIF 3.5's Microsoft.IdentityModel (not the real host): the exception helpers 014 calls by
+// Stand-in for WIF 3.5's Microsoft.IdentityModel (not the real host): the exception helpers NortaVio.Galnevo.MicrosoftIdentityModel calls by
 // name; each gives the exception for its caller to throw.
 using System;
 using System.Configuration;

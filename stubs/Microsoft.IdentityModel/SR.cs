@@ -1,4 +1,4 @@
-// Stand-in for WIF 3.5's Microsoft.IdentityModel (not the real host): its message strings, only the keys 014 reads.
+// Stand-in for WIF 3.5's Microsoft.IdentityModel (not the real host): its message strings, only the keys NortaVio.Galnevo.MicrosoftIdentityModel reads.
 using System.Collections.Generic;
 using System.Globalization;
 

@@ -1,5 +1,5 @@
 // Stand-in for the federation server's Microsoft.IdentityServer assembly (not the real host): its
-// message strings, only the keys 016 reads.
+// message strings, only the keys NortaVio.Galnevo.MicrosoftIdentityServer reads.
 using System.Collections.Generic;
 using System.Globalization;
 
@@ -11,7 +11,7 @@ namespace Microsoft.IdentityServer
         {
             { "ADMIN0033", "The certificate {0} has expired." },
             { "ADMIN0034", "The certificate {0} is not yet valid." },
-            // Read by 009 (the sign-in cookie transform).
+            // Read by NortaVio.Galnevo.MicrosoftIdentityServer.Service (the sign-in cookie transform).
             { "MSIS3054", "No encryption certificate is configured." },
             { "MSIS3060", "The value to encode is empty." },
             { "MSIS3061", "The value to decode is empty." },

@@ -1,4 +1,4 @@
-// Stand-in for the forms server's form document (not the real host): only the main XML that 013
+// Stand-in for the forms server's form document (not the real host): only the main XML that NortaVio.Galnevo.InfoPath.Server
 // reads by reflection.
 using System.Xml;
 

@@ -1,5 +1,5 @@
 // Stand-in for the forms server's safe XML document and its setting (not the real host): the
-// constructor and the DomainTrust value 013 reaches by reflection; the document resolves nothing
+// constructor and the DomainTrust value NortaVio.Galnevo.InfoPath.Server reaches by reflection; the document resolves nothing
 // outside itself.
 using Microsoft.Office.InfoPath.Server.DocumentLifetime;
 using System.Xml;

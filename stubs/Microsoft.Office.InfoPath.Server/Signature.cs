@@ -1,7 +1,7 @@
-// Stand-in for the forms server's form signature (not the real host): PreSign, which 013 patches,
+// Stand-in for the forms server's form signature (not the real host): PreSign, which NortaVio.Galnevo.InfoPath.Server patches,
 // does the server's plain work: an RSA-SHA1/SHA-1 signature template in a copy of the form, its
 // references digested, the SHA-1 hash of SignedInfo returned for the browser to sign, and the copy,
-// with an empty SignatureValue, made the form's main document; and the members 013 calls by
+// with an empty SignatureValue, made the form's main document; and the members NortaVio.Galnevo.InfoPath.Server calls by
 // reflection.
 using System;
 using System.Globalization;

@@ -1,6 +1,6 @@
 // Stand-in for the forms server's signature hash helper (not the real host): ComputeHash, which
-// 013 patches, gives the SHA-1 hash of the canonical SignedInfo (with the form's namespaces) that
-// the browser signs; and the static helpers 013 calls by reflection.
+// NortaVio.Galnevo.InfoPath.Server patches, gives the SHA-1 hash of the canonical SignedInfo (with the form's namespaces) that
+// the browser signs; and the static helpers NortaVio.Galnevo.InfoPath.Server calls by reflection.
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;

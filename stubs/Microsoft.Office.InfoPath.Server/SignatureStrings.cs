@@ -1,5 +1,5 @@
 // Stand-in for the forms server's signature validation lists (not the real host): only the two
-// lists 013 replaces, holding the checks that pin the signature and digest methods to RSA-SHA1
+// lists NortaVio.Galnevo.InfoPath.Server replaces, holding the checks that pin the signature and digest methods to RSA-SHA1
 // and SHA-1.
 namespace Microsoft.Office.InfoPath.Server.DocumentLifetime
 {

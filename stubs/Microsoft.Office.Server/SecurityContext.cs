@@ -1,4 +1,4 @@
-// Stand-in for the server's common assembly (not the real host): only RevertToSelf, which 013 calls
+// Stand-in for the server's common assembly (not the real host): only RevertToSelf, which NortaVio.Galnevo.InfoPath.Server calls
 // by reflection to sign under the process identity; here the thread's principal becomes the
 // process account until the returned context is disposed.
 using System;

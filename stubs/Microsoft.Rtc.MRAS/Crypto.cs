@@ -1,5 +1,5 @@
 // Stand-in for the communications server's MRAS assembly (not the real host): only the two
-// passphrase-to-key methods of Crypto that 015 patches, doing the host's plain RSA work: the key is
+// passphrase-to-key methods of Crypto that NortaVio.NET.MRAS patches, doing the host's plain RSA work: the key is
 // the hash of the certificate's RSA private-key signature over the key name and passphrase.
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;

@@ -1,5 +1,5 @@
 // Stand-in for the communications server's deployment assembly (not the real host): only the
-// Certificate methods that 005 patches, doing the host's plain work of granting and revoking the
+// Certificate methods that NortaVio.Galnevo.Rtc patches, doing the host's plain work of granting and revoking the
 // server's access to a certificate's private key, here kept as a list of thumbprints.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -1,4 +1,4 @@
-// Stand-in for the CardSpace service's exceptions (not the real host): the three 011 builds by
+// Stand-in for the CardSpace service's exceptions (not the real host): the three NortaVio.Galnevo.Infocard builds by
 // their message constructor.
 using System;
 

@@ -11,7 +11,7 @@ using Bc = Org.BouncyCastle.Asn1;
 namespace NortaVio.Galnevo.Tests
 {
     /// <summary>
-    /// 001's generated classes on the ASN.1 runtime stand-in, checked against DER built with
+    /// NortaVio.Asn1's generated classes on the ASN.1 runtime stand-in, checked against DER built with
     /// BouncyCastle in the layouts of RFC 4491 and RFC 4490.
     /// </summary>
     public class Asn1Tests

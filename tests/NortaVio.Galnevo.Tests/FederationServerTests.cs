@@ -6,7 +6,7 @@ using Xunit;
 namespace NortaVio.Galnevo.Tests
 {
     /// <summary>
-    /// 016: the federation server's certificate check judges GOST certificates by their dates only.
+    /// NortaVio.Galnevo.MicrosoftIdentityServer: the federation server's certificate check judges GOST certificates by their dates only.
     /// </summary>
     public class FederationServerTests
     {

@@ -19,7 +19,7 @@ using Xunit;
 namespace NortaVio.Galnevo.Tests
 {
     /// <summary>
-    /// 009: the federation server's service detours on the stand-in Microsoft.IdentityServer.Service, through
+    /// NortaVio.Galnevo.MicrosoftIdentityServer.Service: the federation server's service detours on the stand-in Microsoft.IdentityServer.Service, through
     /// its public calls (the tests run one at a time: ServiceState.Current is shared with WifTests).
     /// </summary>
     public class FederationServiceTests

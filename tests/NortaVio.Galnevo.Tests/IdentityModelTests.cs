@@ -12,7 +12,7 @@ using Xunit;
 namespace NortaVio.Galnevo.Tests
 {
     /// <summary>
-    /// 007 + 012: the System.IdentityModel detours the start installs (or traces) under Mono, and the
+    /// NortaVio.Galnevo.IdentityModel: the System.IdentityModel detours the start installs (or traces) under Mono, and the
     /// public CPSymmetricProofDescriptor an STS builds.
     /// </summary>
     public class IdentityModelTests

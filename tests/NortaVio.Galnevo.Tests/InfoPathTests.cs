@@ -14,7 +14,7 @@ using Signature = Microsoft.Office.InfoPath.Server.DocumentLifetime.Signature;
 namespace NortaVio.Galnevo.Tests
 {
     /// <summary>
-    /// 013 on the forms server stand-in (version 12): Signature.PreSign and SignatureHashHelper.ComputeHash
+    /// NortaVio.Galnevo.InfoPath.Server on the forms server stand-in (version 12): Signature.PreSign and SignatureHashHelper.ComputeHash
     /// patched, SignatureStrings replaced; the settings in the registry folder Started sets up.
     /// </summary>
     public class InfoPathTests

@@ -18,7 +18,7 @@ using Xunit;
 namespace NortaVio.Galnevo.Tests
 {
     /// <summary>
-    /// 011: the CardSpace detours on the stand-in host "infocard", through its public calls.
+    /// NortaVio.Galnevo.Infocard: the CardSpace detours on the stand-in host "infocard", through its public calls.
     /// </summary>
     public class InfocardTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace NortaVio.Galnevo.Tests
 {
     /// <summary>
-    /// 015: the MRAS host's passphrase keys come from CPComputeKey for a GOST 2001 certificate with its key.
+    /// NortaVio.NET.MRAS: the MRAS host's passphrase keys come from CPComputeKey for a GOST 2001 certificate with its key.
     /// </summary>
     public class MrasTests
     {

@@ -13,7 +13,7 @@ using Xunit;
 namespace NortaVio.Galnevo.Tests
 {
     /// <summary>
-    /// 010: the GOST algorithm suites and their config names, the SMEV encoder over loopback HTTP,
+    /// NortaVio.Galnevo.ServiceModel: the GOST algorithm suites and their config names, the SMEV encoder over loopback HTTP,
     /// and the WCF detours the start installs (or traces) under Mono.
     /// </summary>
     public class ServiceModelTests

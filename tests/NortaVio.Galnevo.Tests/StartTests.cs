@@ -28,7 +28,7 @@ namespace NortaVio.Galnevo.Tests
         public void MissingHostTypeIsTracedAndOtherMastersInstall()
         {
             Started.Ensure();
-            // Mono's WindowsBase has no MS.Internal.IO.Packaging types: 008's detour is traced.
+            // Mono's WindowsBase has no MS.Internal.IO.Packaging types: NortaVio.Galnevo.WindowsBase's detour is traced.
             Assert.Contains(Started.Traces("CriticalDetourGroupException"),
                 l => l.Contains("NortaVio.Galnevo.WindowsBase.CPXmlDigitalSignatureProcessor"));
             Assert.Contains(Started.Traces("InfoAssemblyDetoured"), l => l.Contains("NortaVio.Galnevo.Rtc.MasterRtc: 1 of 1"));

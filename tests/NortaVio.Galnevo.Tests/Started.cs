@@ -17,10 +17,10 @@ namespace NortaVio.Galnevo.Tests
             // The provider stand-in keeps its key containers under this folder.
             Environment.SetEnvironmentVariable("NORTAVIO_KEYSTORE", Path.Combine(Path.GetTempPath(), "nortavio-tests-" + Guid.NewGuid().ToString("N")));
             Trace.Listeners.Add(new Collector());
-            GC.KeepAlive(typeof(Microsoft.Rtc.MRAS.Crypto)); // 015 finds its host among the loaded assemblies
-            // 013 reads its settings from HKLM: Mono keeps it under MONO_REGISTRY_PATH, here a folder of this run.
+            GC.KeepAlive(typeof(Microsoft.Rtc.MRAS.Crypto)); // NortaVio.NET.MRAS finds its host among the loaded assemblies
+            // NortaVio.Galnevo.InfoPath.Server reads its settings from HKLM: Mono keeps it under MONO_REGISTRY_PATH, here a folder of this run.
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "nortavio-registry-" + Guid.NewGuid().ToString("N")));
-            // 013 looks the forms server up by the name given it first (GetDetouredProcAddress stores it once): the stand-in's.
+            // NortaVio.Galnevo.InfoPath.Server looks the forms server up by the name given it first (GetDetouredProcAddress stores it once): the stand-in's.
             NortaVio.Galnevo.InfoPath.Server.DocumentLifetime.CPSignature.GetDetouredProcAddress(typeof(Microsoft.Office.InfoPath.Server.DocumentLifetime.Signature).Assembly.GetName());
             ManagedDetour.Start();
         }

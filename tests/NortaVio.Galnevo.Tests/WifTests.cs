@@ -34,7 +34,7 @@ using WSTrustChannel = Microsoft.IdentityModel.Protocols.WSTrust.WSTrustChannel;
 namespace NortaVio.Galnevo.Tests
 {
     /// <summary>
-    /// 014: the WIF 3.5 detours on the stand-in Microsoft.IdentityModel, through its public calls.
+    /// NortaVio.Galnevo.MicrosoftIdentityModel: the WIF 3.5 detours on the stand-in Microsoft.IdentityModel, through its public calls.
     /// </summary>
     public class WifTests
     {

@@ -1,5 +1,5 @@
 // Stand-in for WIF 3.5's Microsoft.IdentityModel (not the real host): the service's configuration and the
-// service certificate it takes from its configuration element, with the host's RSA-only check (which 014
+// service certificate it takes from its configuration element, with the host's RSA-only check (which NortaVio.Galnevo.MicrosoftIdentityModel
 // patches).
 using System;
 using System.Configuration;

@@ -1,5 +1,5 @@
 // Stand-in for WIF 3.5's Microsoft.IdentityModel (not the real host): encrypting credentials, and the two
-// kinds 014 patches: a new session key wrapped by the given credentials (the host's key of the asked size
+// kinds NortaVio.Galnevo.MicrosoftIdentityModel patches: a new session key wrapped by the given credentials (the host's key of the asked size
 // for the asked algorithm, AES as a rule), and a certificate's credentials (RSA-OAEP key transport).
 using System;
 using System.IdentityModel.Tokens;

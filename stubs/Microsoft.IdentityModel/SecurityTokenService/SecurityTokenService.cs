@@ -1,5 +1,5 @@
 // Stand-in for WIF 3.5's Microsoft.IdentityModel (not the real host): the STS base class with the two steps
-// 014 patches (the token descriptor: AES-256 session keys for the relying party; the proof token: a PSHA1
+// NortaVio.Galnevo.MicrosoftIdentityModel patches (the token descriptor: AES-256 session keys for the relying party; the proof token: a PSHA1
 // combined key), the scope and the request errors; Issue runs the steps as the host's request pipeline does.
 using System;
 using System.Runtime.CompilerServices;

@@ -1,5 +1,5 @@
 // Stand-in for WIF 3.5's Microsoft.IdentityModel (not the real host): proof descriptors; the symmetric one,
-// which 014 patches, gives a PSHA1 combined key of the requestor's and its own entropy (RSA-wrapped for the
+// which NortaVio.Galnevo.MicrosoftIdentityModel patches, gives a PSHA1 combined key of the requestor's and its own entropy (RSA-wrapped for the
 // target).
 using System;
 using System.IdentityModel.Tokens;
@@ -42,7 +42,7 @@ namespace Microsoft.IdentityModel.Tokens
 
     public class SymmetricProofDescriptor : ProofDescriptor
     {
-        // 014's detour (CPSymmetricProofDescriptor) runs on this object and keeps its state in fields of its
+        // NortaVio.Galnevo.MicrosoftIdentityModel's detour (CPSymmetricProofDescriptor) runs on this object and keeps its state in fields of its
         // own: these are the same fields in the same order, so that its fields are this object's.
         private byte[] _key;
         private int _keySizeInBits;

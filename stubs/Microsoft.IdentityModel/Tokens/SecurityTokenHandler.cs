@@ -1,5 +1,5 @@
 // Stand-in for WIF 3.5's Microsoft.IdentityModel (not the real host): token descriptors and handlers; the
-// encrypted token's handler, whose WriteToken 014 patches, writes xenc:EncryptedData with the host's (AES)
+// encrypted token's handler, whose WriteToken NortaVio.Galnevo.MicrosoftIdentityModel patches, writes xenc:EncryptedData with the host's (AES)
 // EncryptedDataElement.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for the federation server's Microsoft.IdentityServer.Service assembly (not the real host): the
-// service's current state with the certificates 009 reads through CPServiceState, and a token-issuance
+// service's current state with the certificates NortaVio.Galnevo.MicrosoftIdentityServer.Service reads through CPServiceState, and a token-issuance
 // endpoint.
 using System;
 using System.Collections.Generic;

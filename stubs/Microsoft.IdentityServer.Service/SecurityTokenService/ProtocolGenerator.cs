@@ -1,5 +1,5 @@
 // Stand-in for the federation server's Microsoft.IdentityServer.Service assembly (not the real host): the
-// protocol generator's issued-token endpoint step, which 009 patches: a WS-Trust endpoint with the
+// protocol generator's issued-token endpoint step, which NortaVio.Galnevo.MicrosoftIdentityServer.Service patches: a WS-Trust endpoint with the
 // framework's default algorithm suite. The server's callers of that step are internal: AddIssuedTokenEndpoint
 // stands for them.
 using System.Runtime.CompilerServices;

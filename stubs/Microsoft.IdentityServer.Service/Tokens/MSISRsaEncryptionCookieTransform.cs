@@ -1,5 +1,5 @@
 // Stand-in for the federation server's Microsoft.IdentityServer.Service assembly (not the real host): the
-// sign-in cookie transform that 009 patches, RSA only: an AES key for each cookie, encrypted (RSA-OAEP) with
+// sign-in cookie transform that NortaVio.Galnevo.MicrosoftIdentityServer.Service patches, RSA only: an AES key for each cookie, encrypted (RSA-OAEP) with
 // the public key of the service state's encryption certificate; the cookie is the encrypted key, the IV and
 // the AES cipher text, each after its length. Decode uses the certificate's private key.
 using System.IO;

@@ -1,5 +1,5 @@
 // Stand-in for the federation server's Microsoft.IdentityServer.Service assembly (not the real host): the
-// signature strength check that 009 patches, RSA only: RSA-SHA256 meets any expectation, RSA-SHA1 only an
+// signature strength check that NortaVio.Galnevo.MicrosoftIdentityServer.Service patches, RSA only: RSA-SHA256 meets any expectation, RSA-SHA1 only an
 // expected RSA-SHA1.
 using System;
 using System.Runtime.CompilerServices;

@@ -1,5 +1,5 @@
 // Stand-in for the federation server's Microsoft.IdentityServer assembly (not the real host): the
-// certificate check that 016 patches, doing the host's plain RSA-only validation (RSA key of at least
+// certificate check that NortaVio.Galnevo.MicrosoftIdentityServer patches, doing the host's plain RSA-only validation (RSA key of at least
 // 2048 bits, more unless 2048 is permitted; validity dates).
 using System;
 using System.Runtime.CompilerServices;

@@ -1,5 +1,5 @@
 // Stand-in for WIF 3.5's Microsoft.IdentityModel (not the real host): the WS-Trust request and response
-// parts that 014 and the host read.
+// parts that NortaVio.Galnevo.MicrosoftIdentityModel and the host read.
 using System.IdentityModel.Tokens;
 using EncryptingCredentials = Microsoft.IdentityModel.SecurityTokenService.EncryptingCredentials;
 

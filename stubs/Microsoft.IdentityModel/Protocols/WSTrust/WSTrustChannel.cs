@@ -1,5 +1,5 @@
 // Stand-in for WIF 3.5's Microsoft.IdentityModel (not the real host): the client channel's proof-key steps
-// that 014 patches (PSHA1 only); GetProofToken stands for the channel's Issue, which calls them.
+// that NortaVio.Galnevo.MicrosoftIdentityModel patches (PSHA1 only); GetProofToken stands for the channel's Issue, which calls them.
 using System;
 using System.IdentityModel.Tokens;
 using System.Runtime.CompilerServices;

@@ -1,5 +1,5 @@
 // Stand-in for WIF 3.5's Microsoft.IdentityModel (not the real host): the internal EncryptedDataElement's
-// two steps that 014 patches, AES-CBC with the IV in front of the cipher text.
+// two steps that NortaVio.Galnevo.MicrosoftIdentityModel patches, AES-CBC with the IV in front of the cipher text.
 using System;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;

@@ -1,5 +1,5 @@
-// Stand-in for WIF 3.5's Microsoft.IdentityModel (not the real host): the two WS-Trust bindings 014 and 009
-// use; the certificate binding's security element (which 014 patches) and the issued-token binding take the
+// Stand-in for WIF 3.5's Microsoft.IdentityModel (not the real host): the two WS-Trust bindings NortaVio.Galnevo.MicrosoftIdentityModel and NortaVio.Galnevo.MicrosoftIdentityServer.Service
+// use; the certificate binding's security element (which NortaVio.Galnevo.MicrosoftIdentityModel patches) and the issued-token binding take the
 // framework's default algorithm suite.
 using System.Runtime.CompilerServices;
 using System.ServiceModel.Channels;
