@@ -258,10 +258,10 @@ namespace NortaVio.Galnevo.ServiceModel
             NortaVio.Galnevo.NetDetours.DetourTraceHelper.Call();
             // A thread-static flag is copied so later downgrades in this call do not change what
             // other calls on the same thread see.
-            var dertivAlg = GetKeyDerivationAlgorithmDetourNeeded;
+            var derivAlg = GetKeyDerivationAlgorithmDetourNeeded;
 
             // На первом уровне не делаем эти действия.
-            if (dertivAlg != GostKeyDerivationAlgorithmDetour.None)
+            if (derivAlg != GostKeyDerivationAlgorithmDetour.None)
             {
                 // The caller frame decides whether the GOST override applies; inlining or extra
                 // wrapper frames would change which frame is index 1.
@@ -276,7 +276,7 @@ namespace NortaVio.Galnevo.ServiceModel
                     && mb.Name != "StartEncryption"
                 )
                 {
-                    dertivAlg = GostKeyDerivationAlgorithmDetour.None;
+                    derivAlg = GostKeyDerivationAlgorithmDetour.None;
                 }
                 // In the session protocols only SetOutgoingSessionToken gets the GOST override.
                 if ((mb.DeclaringType == CPInitiatorSessionSymmetricMessageSecurityProtocol.OriginalType
@@ -284,12 +284,12 @@ namespace NortaVio.Galnevo.ServiceModel
                     && mb.Name != "SetOutgoingSessionToken"
                 )
                 {
-                    dertivAlg = GostKeyDerivationAlgorithmDetour.None;
+                    derivAlg = GostKeyDerivationAlgorithmDetour.None;
                 }
             }
             // Each GOST flag maps to the matching derivation URI; None, and any downgraded flag,
             // falls through to the original method.
-            switch (dertivAlg)
+            switch (derivAlg)
             {
                 case GostKeyDerivationAlgorithmDetour.Gost2001:
                     NortaVio.Galnevo.NetDetours.DetourTraceHelper

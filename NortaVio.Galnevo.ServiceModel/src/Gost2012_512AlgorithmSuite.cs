@@ -364,9 +364,9 @@ namespace NortaVio.Galnevo.ServiceModel
             if (!(thisObject is Gost2012_512AlgorithmSuite))
             {
                 DetourTraceHelper.CallIgnore();
-                String gostUrl1 = GetSignatureKeyDerivationAlgorithmOld(token);
+                String originalResult = GetSignatureKeyDerivationAlgorithmOld(token);
                 DetourTraceHelper.CallSuccess();
-                return gostUrl1;
+                return originalResult;
             }
             if (token == null)
             {
@@ -377,10 +377,10 @@ namespace NortaVio.Galnevo.ServiceModel
             // URI keeps the P_SHA1 name, so this flag, not the URI, is what selects the GOST
             // derivation.
             CPSecurityUtils.GetKeyDerivationAlgorithmDetourNeeded = GostKeyDerivationAlgorithmDetour.Gost2012_512;
-            const String rfc7836DerivationUrl = "http://schemas.xmlsoap.org/ws/2005/02/sc/dk/p_sha1";
+            const String pSha1DerivationUrl = "http://schemas.xmlsoap.org/ws/2005/02/sc/dk/p_sha1";
 
             DetourTraceHelper.CallSuccess();
-            return rfc7836DerivationUrl;
+            return pSha1DerivationUrl;
         }
 
         /// <summary>
@@ -420,9 +420,9 @@ namespace NortaVio.Galnevo.ServiceModel
             if (!(thisObject is Gost2012_512AlgorithmSuite))
             {
                 DetourTraceHelper.CallIgnore();
-                String gostUrl1 = GetSignatureKeyDerivationAlgorithmOld(token, version);
+                String originalResult = GetSignatureKeyDerivationAlgorithmOld(token, version);
                 DetourTraceHelper.CallSuccess();
-                return gostUrl1;
+                return originalResult;
             }
             if (token == null)
             {
@@ -637,9 +637,9 @@ namespace NortaVio.Galnevo.ServiceModel
             if (!(thisObject is Gost2012_512AlgorithmSuite))
             {
                 DetourTraceHelper.CallIgnore();
-                Int32 gostUrl1 = GetSignatureKeyDerivationLengthOld(token, version);
+                Int32 originalResult = GetSignatureKeyDerivationLengthOld(token, version);
                 DetourTraceHelper.CallSuccess();
-                return gostUrl1;
+                return originalResult;
             }
             if (token == null)
             {
@@ -707,9 +707,9 @@ namespace NortaVio.Galnevo.ServiceModel
             if (!(thisObject is Gost2012_512AlgorithmSuite))
             {
                 DetourTraceHelper.CallIgnore();
-                Int32 gostUrl1 = GetSignatureKeyDerivationLengthOld(token);
+                Int32 originalResult = GetSignatureKeyDerivationLengthOld(token);
                 DetourTraceHelper.CallSuccess();
-                return gostUrl1;
+                return originalResult;
             }
             if (token == null)
             {
@@ -923,9 +923,9 @@ namespace NortaVio.Galnevo.ServiceModel
             if (!(thisObject is Gost2012_512AlgorithmSuite))
             {
                 DetourTraceHelper.CallIgnore();
-                String gostUrl1 = GetEncryptionKeyDerivationAlgorithmOld(token, version);
+                String originalResult = GetEncryptionKeyDerivationAlgorithmOld(token, version);
                 DetourTraceHelper.CallSuccess();
-                return gostUrl1;
+                return originalResult;
             }
             if (token == null)
             {
@@ -976,14 +976,14 @@ namespace NortaVio.Galnevo.ServiceModel
             if (!(thisObject is Gost2012_512AlgorithmSuite))
             {
                 DetourTraceHelper.CallIgnore();
-                String gostUrl1 = GetEncryptionKeyDerivationAlgorithmOld(token);
+                String originalResult = GetEncryptionKeyDerivationAlgorithmOld(token);
                 DetourTraceHelper.CallSuccess();
-                return gostUrl1;
+                return originalResult;
             }
-            const String rfc7836DerivationUrl = "http://schemas.xmlsoap.org/ws/2005/02/sc/dk/p_sha1";
+            const String pSha1DerivationUrl = "http://schemas.xmlsoap.org/ws/2005/02/sc/dk/p_sha1";
 
             DetourTraceHelper.CallSuccess();
-            return rfc7836DerivationUrl;
+            return pSha1DerivationUrl;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1172,9 +1172,9 @@ namespace NortaVio.Galnevo.ServiceModel
             if (!(thisObject is Gost2012_512AlgorithmSuite))
             {
                 DetourTraceHelper.CallIgnore();
-                Int32 gostUrl1 = GetEncryptionKeyDerivationLengthOld(token, version);
+                Int32 originalResult = GetEncryptionKeyDerivationLengthOld(token, version);
                 DetourTraceHelper.CallSuccess();
-                return gostUrl1;
+                return originalResult;
             }
             if (token == null)
             {
@@ -1232,9 +1232,9 @@ namespace NortaVio.Galnevo.ServiceModel
             if (!(thisObject is Gost2012_512AlgorithmSuite))
             {
                 DetourTraceHelper.CallIgnore();
-                Int32 gostUrl1 = GetEncryptionKeyDerivationLengthOld(token);
+                Int32 originalResult = GetEncryptionKeyDerivationLengthOld(token);
                 DetourTraceHelper.CallSuccess();
-                return gostUrl1;
+                return originalResult;
             }
             if (token == null)
             {

@@ -1066,9 +1066,9 @@ namespace NortaVio.Galnevo.ServiceModel
             }
 
             // м.б. то же, что и в SecurityAlgorithmSuite::GetEncryptionKeyDerivationAlgorithm(SecurityToken token, SecureConversationVersion version)
-            var galnevoFdKeyDerivationLength = "http://schemas.xmlsoap.org/ws/2005/02/sc/dk/p_sha1"; 
+            var pSha1DerivationUrl = "http://schemas.xmlsoap.org/ws/2005/02/sc/dk/p_sha1"; 
             DetourTraceHelper.CallSuccess();
-            return galnevoFdKeyDerivationLength;
+            return pSha1DerivationUrl;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
