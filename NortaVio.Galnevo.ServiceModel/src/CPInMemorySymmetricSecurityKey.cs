@@ -49,10 +49,22 @@ namespace NortaVio.Galnevo.ServiceModel
         [SecuritySafeCritical]
         public virtual CPInMemorySymmetricSecurityKey GenerateGostDerivedKey(byte[] label, byte[] nonce, int offset)
         {
-            // Derives with the key's own HashAlgorithm value. That value is a hash URI, not a dk-p
-            // URI, so it lands in this overload's default branch and throws unless the property
-            // holds a derivation URI.
-            return GenerateGostDerivedKey(HashAlgorithm, label, nonce, offset);
+            // Derives by the dk-p URI of the key's own hash; any other HashAlgorithm value is
+            // passed on as it is, and throws unless it is itself a derivation URI.
+            string algorithm = HashAlgorithm;
+            switch (HashAlgorithm)
+            {
+                case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr3411":
+                    algorithm = "urn:ietf:params:xml:ns:cpxmlsec:algorithms:dk-p-gostr3411";
+                    break;
+                case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-256":
+                    algorithm = "urn:ietf:params:xml:ns:cpxmlsec:algorithms:dk-p-gostr3411-2012-256";
+                    break;
+                case "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-512":
+                    algorithm = "urn:ietf:params:xml:ns:cpxmlsec:algorithms:dk-p-gostr3411-2012-512";
+                    break;
+            }
+            return GenerateGostDerivedKey(algorithm, label, nonce, offset);
         }
 
         [SecuritySafeCritical]

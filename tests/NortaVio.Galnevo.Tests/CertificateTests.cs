@@ -1,5 +1,13 @@
+using System;
 using System.Security.Cryptography;
 using NortaVio.Galnevo;
+using NortaVio.Galnevo.NetDetours;
+using NortaVio.Galnevo.Security;
+using Org.BouncyCastle.Asn1.Sec;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using Xunit;
 
 namespace NortaVio.Galnevo.Tests
@@ -35,6 +43,13 @@ namespace NortaVio.Galnevo.Tests
             var withoutKey = TestCertificates.Gost2001();
             Assert.False(withoutKey.HasPrivateKey);
             Assert.Null(withoutKey.PrivateKey);
+            // An elliptic-curve key, which PublicKey.Key can't decode, goes on to the original method
+            // (outside a patched host its Old body says it was reached).
+            var generator = new ECKeyPairGenerator();
+            generator.Init(new ECKeyGenerationParameters(SecObjectIdentifiers.SecP256r1, new SecureRandom()));
+            var ec = TestCertificates.Make(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(generator.GenerateKeyPair().Public), "CN=EC test", DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddYears(1));
+            Assert.Throws<NotSupportedException>(() => ec.PublicKey.Key);
+            Assert.Throws<OldCalledException>(() => CPX509CertificateExtensions.GetAnyPublicKey(ec));
         }
     }
 }

@@ -63,6 +63,10 @@ namespace NortaVio.Galnevo.Tests
             Assert.False(s256.IsSignatureKeyDerivationAlgorithmSupported(Cp + "dk-p-gostr3411"));
             Assert.False(s2001.IsEncryptionKeyDerivationAlgorithmSupported("http://schemas.xmlsoap.org/ws/2005/02/sc/dk/p_sha1"));
             Assert.False(s512.IsDigestAlgorithmSupported(Cp + "gostr34112012-256"));
+            // A GOST key derives by the derivation URI of its own hash, as when that URI is named.
+            var key = new CPInMemorySymmetricSecurityKey(Gost28147.Create(), Cp + "gostr34112012-256");
+            byte[] label = { 1, 2, 3 }, nonce = new byte[16];
+            Assert.Equal(key.GenerateGostDerivedKey(Cp + "dk-p-gostr3411-2012-256", label, nonce, 0).GetSymmetricKeyHash(), key.GenerateGostDerivedKey(label, nonce, 0).GetSymmetricKeyHash());
 
             // The obsolete suite names signature and digest by the old xmldsig-more URIs and refuses the new ones.
             Assert.True(((GostAlgorithmSuite)obsolete).IsObsoleteAlgorithSuite);

@@ -18,11 +18,18 @@ namespace NortaVio.Galnevo.Security
         [System.Security.SecurityCritical]
 	    public static System.Security.Cryptography.AsymmetricAlgorithm GetAnyPublicKey( this X509Certificate2 c)
 	    {
-            // Both PublicKey and its Key are checked, so a certificate without a decodable key
-            // falls through instead of throwing here.
-            if ((c.PublicKey != null) && (c.PublicKey.Key != null))
+            // PublicKey.Key throws NotSupportedException for a key type it can't decode (an
+            // elliptic-curve key, say), so such a certificate falls through instead of throwing here.
+            if (c.PublicKey != null)
             {
-                AsymmetricAlgorithm key = c.PublicKey.Key;
+                AsymmetricAlgorithm key = null;
+                try
+                {
+                    key = c.PublicKey.Key;
+                }
+                catch (NotSupportedException)
+                {
+                }
                 if ((key is Gost3410)
                  || (key is Gost3410_2012_256)
                  || (key is Gost3410_2012_512))
